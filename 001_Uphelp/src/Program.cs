@@ -20,11 +20,11 @@ namespace Uphelp
                         // folder untouched.
                         if (!allfile[i].EndsWith("Uphelp.exe"))
                         {
-                            string fileName = allfile[i].Substring(allfile[i].LastIndexOf("\\") + 1);
+                            string fileName = Path.GetFileName(allfile[i]);
                             File.Copy(allfile[i], AppDomain.CurrentDomain.BaseDirectory + fileName, true);
                         }
                     }
-                    Directory.Delete(AppDomain.CurrentDomain.BaseDirectory + "Update/record");
+                    Directory.Delete(AppDomain.CurrentDomain.BaseDirectory + "Update/record", true);
                 }
             }
             catch { }

@@ -879,26 +879,7 @@ namespace pbxmgr
                     {
                         if (dev.ShouldDownloadNow())
                         {
-                            if (p2pdown < RecordDownloadTask)
-                            {
-                                dev.StartDownRecorder();
-                            }
-                            else
-                            {
-                                lock (p2plock)
-                                {
-                                    if (DownQueue.Contains(dev) == false)
-                                    {
-                                        DownQueue.Enqueue(dev);
-                                        dev.Status = "strRemd86";
-                                    }
-                                    else
-                                    {
-                                        log.Debug("Device {0} {1} already in downqueue",
-                                                    dev.DeviceName, dev.ServerMAC);
-                                    }
-                                }
-                            }
+                            StartOrQueue(dev);
                         }
                         else
                         {
@@ -923,6 +904,33 @@ namespace pbxmgr
             catch (Exception ex)
             {
                 log.Warn(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Starts the device's download while fewer than RecordDownloadTask run, else queues it.
+        /// </summary>
+        public static void StartOrQueue(Device dev)
+        {
+            if (p2pdown < RecordDownloadTask)
+            {
+                dev.StartDownRecorder();
+            }
+            else
+            {
+                lock (p2plock)
+                {
+                    if (DownQueue.Contains(dev) == false)
+                    {
+                        DownQueue.Enqueue(dev);
+                        dev.Status = "strRemd86";
+                    }
+                    else
+                    {
+                        log.Debug("Device {0} {1} already in downqueue",
+                                    dev.DeviceName, dev.ServerMAC);
+                    }
+                }
             }
         }
 

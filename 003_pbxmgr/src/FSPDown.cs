@@ -147,6 +147,21 @@ namespace pbxmgr
       pro.Close();
     }
 
+    /// <summary>
+    /// Kills the running fspClientDemo process, which ends Run.
+    /// </summary>
+    public void Stop()
+    {
+      try
+      {
+        pro.Kill();
+      }
+      catch (Exception ex)
+      {
+        App.log.Debug("fsp process {0} stop fail {1}", proID, ex.Message);
+      }
+    }
+
     public void ShowDirs()
     {
       string line = "";

@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using ICSharpCode.SharpZipLib.Zip;
 using pbxmgr;
-using PbxCommon;
+using pbxcommon;
 
 namespace pbxmgr
 {
@@ -29,15 +29,16 @@ namespace pbxmgr
 
 
         /// <summary>
-        /// Runs a one-shot scan: it handles the existing files, then keeps handling new ones until
+        /// Runs a one-shot scan and returns the number of new records: it handles the existing files, then keeps handling new ones until
         /// the folder has been quiet for 5 seconds, and then stops watching.
         /// </summary>
-        public static void ScanRecordNow(string deviceName, string recordPath)
+        public static int ScanRecordNow(string deviceName, string recordPath)
         {
             var scaner    = new MiniScan(deviceName, recordPath);
             scaner.ScanPath(recordPath);
             scaner.WaitScanDone(5);
             App.log.Debug("ScanRecordNow {0} in {1}, found {2} new records", deviceName, recordPath, scaner.RecordCount);
+            return scaner.RecordCount;
         }
 
         public MiniScan(string deviceName, string recordPath)

@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace pbxmgr
+namespace pbxcommon
 {
   public static class XmlExtend
   {
