@@ -7,3 +7,4 @@ mkdir -p bin
 gcc -shared -fPIC -O2 -o bin/liblicense.so stubs/license/license.c
 dotnet build pbxrecord.slnx -nologo -v q "$@"
 ln -sf /usr/bin/sox bin/sox.exe
+ln -sf /usr/bin/sox tests/out/sox.exe
