@@ -37,7 +37,7 @@ namespace pbxrecord.Tests
             Assert.Equal(30172, int.Parse(cfg.P2pStartPort));
             Assert.Equal(5, int.Parse(cfg.RecordDownloadTask));
             Assert.Equal(120, int.Parse(cfg.UploadTime));
-            Assert.Equal(0, int.Parse(cfg.FSPUploadRecordID));
+            Assert.Equal(120, int.Parse(cfg.CheckTime));
             Assert.Equal("none", cfg.SaveRecordDays);
             cfg.CompanyName = "Acme";
             Assert.Equal("Acme", new PbxConfig().CompanyName);

@@ -22,6 +22,7 @@ namespace pbxrecord.Tests
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             File.Delete(Path.Combine(baseDir, "pbxrecorddb.db"));
+            File.Delete(Path.Combine(baseDir, "pbxrecord.ini"));
             PbxConfig cfg = new PbxConfig();
             cfg.LOCAL_PORT = CommonTests.FreePort().ToString();
             cfg.CUSTOM_PATH = Custom;

@@ -36,7 +36,7 @@ namespace pbxstart
         internal static bool IsManCheckVer = false;
         internal static bool IsCheckVerAuto = false;
         internal static ObservableCollection<string> ViewDevices = new ObservableCollection<string>();
-        internal static ObservableCollection<Device> allDevices = new ObservableCollection<Device>();
+        internal static ObservableCollection<Device> allDevices = DeviceManage.allDevices;
         internal static ObservableCollection<Device> realDevices = new ObservableCollection<Device>();
         internal static ObservableCollection<string> ClassOrganization = new ObservableCollection<string>();
         internal static bool loadDeviceSuccess = false;

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Xml;
 using System.Threading;
 using pbxstart.Utils;
+using pbxcommon;
 namespace pbxstart
 {
     public partial class ConfigDeviceDlg : Window

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml;
 using pbxstart.Utils;
+using pbxcommon;
 
 namespace pbxstart
 {

@@ -48,6 +48,11 @@ namespace pbxstart
             var records = new ObservableCollection<REC_COUNT>();
             var fromTime = ConvertDateTimeInt(DateSelStart.SelectedDate.Value);
             var toTime = ConvertDateTimeInt(DateSelEnd.SelectedDate.Value) + 86400;
+            string resp = HttpRequest.Get(string.Format("{0}/pbxmgr/records?action=stat&from={1}&to={2}", App.pbxMgrURL, fromTime, toTime));
+            foreach (REC_COUNT rec in REC_COUNT.GetFromXML(resp))
+            {
+                records.Add(rec);
+            }
 
             lstRecords.ItemsSource = records;
         }

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+
+namespace pbxstart
+{
+    /// <summary>
+    /// One row of pbxmgr's record_count table (connection and record counts at a time).
+    /// </summary>
+    public class REC_COUNT
+    {
+        public int time { get; set; }
+        public int avg_conn { get; set; }
+        public int max_conn { get; set; }
+        public int recv_count { get; set; }
+        public int finish_count { get; set; }
+        public int record_count { get; set; }
+
+        /// <summary>
+        /// Rows of a "records?action=stat" reply; an empty list when it cannot be read.
+        /// </summary>
+        public static List<REC_COUNT> GetFromXML(string xml)
+        {
+            try
+            {
+                return (List<REC_COUNT>)new XmlSerializer(typeof(List<REC_COUNT>)).Deserialize(new StringReader(xml));
+            }
+            catch (Exception e)
+            {
+                App.log.DebugFormat("REC_COUNT GetFromXML {0} fail {1}", xml, e.Message);
+                return new List<REC_COUNT>();
+            }
+        }
+    }
+}
