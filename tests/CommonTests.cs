@@ -88,7 +88,7 @@ namespace pbxrecord.Tests
             Assert.Equal(3, xml.TimeSpan);
             Assert.Null(DeviceInfo.ReadFromXML("<bad"));
             DeviceInfo bin = DeviceInfo.ReadFromBinary(info.GetBinaryString());
-            Assert.True(bin == null || bin.DeviceMAC == "00AA");
+            Assert.Equal("00AA", bin.DeviceMAC);
         }
 
         [Fact]

@@ -106,10 +106,11 @@ namespace pbxrecord.Tests
             Assert.Equal("ok", mgr.Post("user?action=add", "userName=bob&userPassword=pw&extAccountManage=201;202"));
             Assert.Equal("fail", mgr.Post("user?action=add", "userName=bob&userPassword=pw&extAccountManage=201"));
             Assert.Contains("bob,pw,201;202", mgr.Get("user").Split('&'));
-            Assert.Equal("ok", mgr.Post("user?action=update", "userName=bob&userPassword=pw2&extAccountManage=all&oldUserName=bob"));
-            Assert.Contains("bob,pw2,all", mgr.Get("user").Split('&'));
-            Assert.Equal("ok", mgr.Post("user?action=delete", "userName=bob"));
-            Assert.Equal("fail", mgr.Post("user?action=delete", "userName=bob"));
+            Assert.Equal("ok", mgr.Post("user?action=update", "userName=rob&userPassword=pw2&extAccountManage=all&oldUserName=bob"));
+            Assert.Contains("rob,pw2,all", mgr.Get("user").Split('&'));
+            Assert.Equal("fail", mgr.Post("user?action=update", "userName=x&userPassword=p&extAccountManage=&oldUserName=bob"));
+            Assert.Equal("ok", mgr.Post("user?action=delete", "userName=rob"));
+            Assert.Equal("fail", mgr.Post("user?action=delete", "userName=rob"));
         }
 
         [Fact]

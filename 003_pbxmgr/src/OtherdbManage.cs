@@ -296,7 +296,7 @@ namespace pbxmgr
         }
         public static bool UpdateUserInfo(string username, string password, string extaccountmanage,string oldusername)
         {
-            String SQL = String.Format("select UserName from userinfo where UserName=\"{0}\";", SqlValue(username));
+            String SQL = String.Format("select UserName from userinfo where UserName=\"{0}\";", SqlValue(oldusername));
             if (!MyDB.Exist(SQL))
             {
                 return false;

@@ -27,6 +27,9 @@ namespace pbxstart
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             App.IsMainWindowOpen = true;
+            // The dialogs take Application.Current.MainWindow as their owner; the login window
+            // that held it is closed.
+            Application.Current.MainWindow = this;
             lblVersion.Content = string.Format("{0} {1}", App.VERSION, App.vDate);
             int maxConn;
             int.TryParse(App.max_conn, out maxConn);

@@ -67,8 +67,8 @@ namespace pbxcommon
             
         }
         /// <summary>
-        /// Binary form is returned as text decoded as UTF-8; ReadFromBinary reverses it with UTF-8
-        /// again, so both sides must keep this encoding.
+        /// Binary form is returned as Base64 text; ReadFromBinary reverses it, so both sides must
+        /// keep this encoding.
         /// </summary>
         public string  GetBinaryString()
         {
@@ -80,14 +80,7 @@ namespace pbxcommon
 
                 
                 bf.Serialize(ms, this);
-                using (StreamReader sReader = new StreamReader(ms, Encoding.UTF8))
-                {
-                    // Rewind after Serialize, otherwise the reader starts at the end and returns
-                    // an empty string.
-                    ms.Position = 0;
-                    outStr = sReader.ReadToEnd();
-                    sReader.Close();
-                }
+                outStr = Convert.ToBase64String(ms.ToArray());
                 ms.Close();
                 }
                 return outStr;
@@ -131,7 +124,7 @@ namespace pbxcommon
             { return outData; }
             try
             {
-                using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(binary)))
+                using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(binary)))
                 {
                     BinaryFormatter bf = new BinaryFormatter();
                     // Binder restricts the stream to DeviceInfo.
