@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Threading;
-using System.Xml.Serialization;
 using pbxcommon;
 using pbxmgr.Utils;
 
