@@ -142,7 +142,7 @@ namespace pbxrecord.Tests
             App.Config.RemoteIP = "127.0.0.1";
             try
             {
-                typeof(App).GetMethod("Timing_Upload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(typeof(App).Assembly.GetType("pbxmgr.Program").GetField("appOne").GetValue(null), null);
+                typeof(App).GetMethod("Timing_Upload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mgr.App, null);
                 App.healthStatus.StartUploadStat(true);
             }
             finally
@@ -164,7 +164,7 @@ namespace pbxrecord.Tests
             File.WriteAllText(Path.Combine(fspd, "401_402_20240701-101010_1.wav"), "up");
             File.WriteAllText(Path.Combine(fspd, "10.0.0.9_1_Record_20240701.log"),
                 @"0,remotedev,401,402,2024/07/01 10:10:10,00:00:01,401_402_20240701-101010_1.wav,C:\rec\pbxrecord\remotedev\20240701\401_402_20240701-101010_1.wav" + "\n");
-            typeof(App).GetMethod("Timing_CheckUpload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(typeof(App).Assembly.GetType("pbxmgr.Program").GetField("appOne").GetValue(null), null);
+            typeof(App).GetMethod("Timing_CheckUpload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mgr.App, null);
             Assert.Equal("up", File.ReadAllText(Path.Combine(mgr.Custom, "pbxrecord", "remotedev", "20240701", "401_402_20240701-101010_1.wav")));
             Assert.Empty(Directory.GetFiles(fspd));
             Assert.True(MyDB.Exist("select name from devices where name='remotedev'"));

@@ -17,6 +17,7 @@ namespace pbxrecord.Tests
         public readonly string Custom = CommonTests.TempDir();
         public readonly string FspRoot;
         public readonly string Url;
+        public readonly App App;
 
         public MgrFixture()
         {
@@ -32,9 +33,9 @@ namespace pbxrecord.Tests
             FspRoot = Path.Combine(Custom, "fsp");
             Environment.SetEnvironmentVariable("FSP_STANDIN_ROOT", FspRoot);
             Url = "http://127.0.0.1:" + cfg.LOCAL_PORT;
-            App app = new App();
-            typeof(App).Assembly.GetType("pbxmgr.Program").GetField("appOne").SetValue(null, app);
-            Thread run = new Thread(app.Run);
+            App = new App();
+            typeof(App).Assembly.GetType("pbxmgr.Program").GetField("appOne").SetValue(null, App);
+            Thread run = new Thread(App.Run);
             run.IsBackground = true;
             run.Start();
             for (int i = 0; i < 100 && HttpRequest.Get(Url + "/pbxmgr/licence") == ""; i++)

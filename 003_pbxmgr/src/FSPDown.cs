@@ -315,6 +315,14 @@ namespace pbxmgr
       running = false;
     }
 
+    /// <summary>
+    /// Puts the file to server ("ip:port") under name; returns fspClientDemo's output.
+    /// </summary>
+    public static string fspput(string server, string file, string name)
+    {
+      return fspcmd(string.Format("-ip {0} -port {1} -put \"{2}\" -s {3}", server, NextP2PLocalPort(), file, name));
+    }
+
     public static string fspcmd(string cmdpara)
     {
       string retstr = "";

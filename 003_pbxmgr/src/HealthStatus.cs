@@ -91,7 +91,7 @@ namespace pbxmgr
                 string name = string.Format("{0}_Stat_{1}.log", App.appID, DateTime.Now.ToString("yyyyMMdd"));
                 string file = Path.Combine(Path.Combine(App.Config.CUSTOM_PATH, "log"), name);
                 File.WriteAllLines(file, counts.Rows.Cast<DataRow>().Select(r => string.Format("{0},{1},{2}", date, r[0], r[1])).ToArray());
-                FSPDown.fspcmd(string.Format("-ip {0}:9531 -port {1} -put \"{2}\" -s {3}", App.Config.RemoteIP, FSPDown.NextP2PLocalPort(), file, name));
+                FSPDown.fspput(App.Config.RemoteIP + ":9531", file, name);
             }
             catch (Exception e)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using pbxmgr.Utils;
 
 namespace pbxmgr
@@ -57,14 +58,7 @@ namespace pbxmgr
                 DataTable rows = DbHelperSQLite.Query("select rowid, device, date from failrecord;").Tables[0];
                 foreach (DataRow row in rows.Rows)
                 {
-                    Device dev = null;
-                    foreach (Device d in DeviceManage.allDevices)
-                    {
-                        if (d.ServerMAC == row["device"].ToString())
-                        {
-                            dev = d;
-                        }
-                    }
+                    Device dev = DeviceManage.allDevices.FirstOrDefault(d => d.ServerMAC == row["device"].ToString());
                     if (dev == null)
                     {
                         continue;

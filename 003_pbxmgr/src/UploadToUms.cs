@@ -41,7 +41,7 @@ namespace pbxmgr
                         }
                     }
                 }
-                string result = FSPDown.fspcmd(string.Format("-ip {0} -port {1} -put \"{2}\" -s {3}", toServer, FSPDown.NextP2PLocalPort(), zipFile, name));
+                string result = FSPDown.fspput(toServer, zipFile, name);
                 App.log.Debug("upload log {0} to {1}: {2}", name, toServer, result);
                 return result.Contains("ok") && !result.Contains("Failed");
             }
