@@ -57,6 +57,8 @@ namespace pbxrecord.Tests
                 MgrFixture.WaitFor(() => "20240102".Equals(MyDB.GetSingle("select downdate from p2pdevices where mac='P2PDOWN1'")), 60);
                 DeviceInfo refresh = DeviceInfo.ReadFromXML(MgrApiTests.Receive(pbxstart, "refresh:device:xml:").Substring(19));
                 Assert.Equal("P2PDOWN1", refresh.DeviceMAC);
+                Assert.Equal("pw", refresh.FSPPassword);
+                Assert.Equal("DEVP2P", refresh.DeviceAddress);
             }
             Assert.True(File.Exists(Path.Combine(mgr.Custom, "pbxrecord", "down1", "20240102", "100_200_20240102-101010_2.wav")));
             Assert.False(Directory.Exists(Path.Combine(mgr.Custom, "pbxrecord", "down1", "20231231")));

@@ -393,7 +393,7 @@ namespace pbxmgr
                 foreach (string path in pathlist)
                 {
                     log.Debug("need upload filePath:{0}", path);
-                    string filename = path.Split('\\').Last();
+                    string filename = Path.GetFileName(path);
                     string para2 = String.Format(@"-ip {3}:9531 -port {0} -put ""{1}"" -s {2}", FSPDown.NextP2PLocalPort(), path, filename, Config.RemoteIP);
                     log.Debug("para2:{0}", para2);
                     FSPDown.fspcmd(para2);

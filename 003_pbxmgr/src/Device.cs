@@ -241,9 +241,10 @@ namespace pbxmgr
 
         public DeviceInfo GetDeviceInfo()
         {
-            return new DeviceInfo { Num = Num, ID = ServerID, DeviceMAC = ServerMAC, DeviceName = ServerName, DeviceIP = IP,
-                DeviceID = Deviceid, DownDate = Downdate, UpDBDate = Updbdate, TimeSpan = Timespan, DeviceType = dectype,
-                SavePath = SavePath, Status = Status, IsDowning = downThread != null, DownPercent = Downpercent };
+            return new DeviceInfo { Num = Num, ID = ServerID, DeviceMAC = ServerMAC, DeviceName = ServerName, DeviceDomain = ServerDomain,
+                DeviceID = Deviceid, InviteCode = Invitecode, DeviceAddress = ServerAddress, DeviceIP = IP, FSPPassword = Fsppassword,
+                DevicePassword = ServerPassword, DownDate = Downdate, UpDBDate = Updbdate, TimeSpan = Timespan, NamePwd = Namepwd,
+                DeviceType = dectype, SavePath = SavePath, Status = Status, IsDowning = downThread != null, DownPercent = Downpercent };
         }
 
         public void ShowStatus()

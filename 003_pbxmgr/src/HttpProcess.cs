@@ -60,7 +60,7 @@ namespace pbxmgr
             string resp;
             try
             {
-                resp = Handle(context.Request.HttpMethod, route, context.Request.QueryString, body);
+                resp = Handle(context.Request.HttpMethod, route, HttpUtility.ParseQueryString(context.Request.Url.Query), body);
             }
             catch (Exception e)
             {
