@@ -33,7 +33,11 @@ namespace pbxstart
             lblVersion.Content = string.Format("{0} {1}", App.VERSION, App.vDate);
             int maxConn;
             int.TryParse(App.max_conn, out maxConn);
-            tabStatus.Content = new StatusDlg(new REC_COUNT { max_conn = maxConn });
+            // The connection bar shows the latest row of today's stat.
+            int today = StatusDlg.ConvertDateTimeInt(DateTime.Today);
+            REC_COUNT latest = REC_COUNT.GetFromXML(HttpRequest.Get(string.Format("{0}/pbxmgr/records?action=stat&from={1}&to={2}",
+                App.pbxMgrURL, today, today + 86400))).OrderBy(r => r.time).LastOrDefault();
+            tabStatus.Content = new StatusDlg(new REC_COUNT { max_conn = maxConn, avg_conn = latest == null ? 0 : latest.avg_conn });
             UpdateDevices();
             show_license();
 
@@ -117,6 +121,7 @@ namespace pbxstart
         {
             App.udpServ.SendUDPMessage(App.pbxServicePort, "stopRun");
             App.close_fspd();
+            exiting = true;
             Application.Current.Shutdown();
         }
 

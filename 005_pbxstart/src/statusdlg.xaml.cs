@@ -101,7 +101,7 @@ namespace pbxstart
             return time.Add(toNow);
         }
 
-        private int ConvertDateTimeInt(System.DateTime time)
+        internal static int ConvertDateTimeInt(System.DateTime time)
         {
             System.DateTime startTime = System.TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
             // This is the inverse of GetTime. A time one day after the local epoch returns 86400.
