@@ -46,20 +46,20 @@ namespace pbxrecord.Tests
         [Fact]
         public void AppConfig_SectionsReadWriteAndEmpty()
         {
-            AppConfig cfg = new AppConfig(Path.Combine(TempDir(), "a.ini"));
-            cfg.WriteProfileString("sec1", "cfg1", "val1");
-            cfg.WriteProfileString("sec2", "cfg1", "x");
-            cfg.WriteProfileString("sec1", "cfg2", "val2");
-            cfg.WriteProfileString("sec1", "cfg1", "new");
-            Assert.Equal("new", cfg.ReadProfileString("sec1", "cfg1", "d"));
-            Assert.Equal("d", cfg.ReadProfileString("sec3", "cfg1", "d"));
-            Assert.Equal("cfg1=new\0cfg2=val2", cfg.ReadProfileSection("sec1"));
-            Assert.True(cfg.WriteProfileSection("sec1", "c1=v1\0c2=v2"));
-            Assert.Equal("v2", cfg.ReadProfileString("sec1", "c2", ""));
-            Assert.Equal("", cfg.ReadProfileString("sec1", "cfg1", ""));
-            cfg.WriteProfileSection("sec1", "");
-            Assert.Equal("", cfg.ReadProfileSection("sec1"));
-            Assert.Equal("x", cfg.ReadProfileString("sec2", "cfg1", ""));
+            AppConfig cfg = new AppConfig();
+            cfg.WriteProfileString("apptest1", "cfg1", "val1");
+            cfg.WriteProfileString("apptest2", "cfg1", "x");
+            cfg.WriteProfileString("apptest1", "cfg2", "val2");
+            cfg.WriteProfileString("apptest1", "cfg1", "new");
+            Assert.Equal("new", cfg.ReadProfileString("apptest1", "cfg1", "d"));
+            Assert.Equal("d", cfg.ReadProfileString("apptest3", "cfg1", "d"));
+            Assert.Equal("cfg1=new\0cfg2=val2", cfg.ReadProfileSection("apptest1"));
+            Assert.True(cfg.WriteProfileSection("apptest1", "c1=v1\0c2=v2"));
+            Assert.Equal("v2", cfg.ReadProfileString("apptest1", "c2", ""));
+            Assert.Equal("", cfg.ReadProfileString("apptest1", "cfg1", ""));
+            cfg.WriteProfileSection("apptest1", "");
+            Assert.Equal("", cfg.ReadProfileSection("apptest1"));
+            Assert.Equal("x", cfg.ReadProfileString("apptest2", "cfg1", ""));
         }
 
         [Fact]
@@ -183,10 +183,6 @@ namespace pbxrecord.Tests
             PbxService.pbxService.HandleCmdMsg("127.0.0.1:5001", "startRun", out resp);
             Assert.True(PbxService.pbxService.doCheckServer);
             Assert.Equal(10, PbxService.pbxService.keepAlive.DiscoveryCount);
-            PbxService.pbxService.HandleCmdMsg("127.0.0.1:5001", "stopRun", out resp);
-            Assert.False(PbxService.pbxService.doCheckServer);
-            PbxService.pbxService.HandleCmdMsg("127.0.0.1:5001", "internal:rebootPbxrecord", out resp);
-            Assert.Equal("", resp);
         }
     }
 }

@@ -125,7 +125,8 @@ namespace pbxrecord.Tests
             Assert.Contains("301_400_tok.wav", mgr.Get("token?action=records&token=" + token));
             Assert.Equal("", mgr.Get("token?action=records&type=voicemail&token=" + token));
             Assert.Equal("fail", mgr.Get("token?action=records&token=wrong"));
-            MyDB.ExecuteSql(string.Format("update userinfo set LoginTime='{0}' where UserName='tok'", DateTime.Now.AddMinutes(-11).ToString("yyyy-MM-dd HH:mm:ss")));
+            DbHelperSQLite.ExecuteSql("update userinfo set LoginTime=@time where UserName='tok'",
+                new SQLiteParameter("@time", DateTime.Now.AddMinutes(-11).ToString("yyyy-MM-dd HH:mm:ss")));
             Assert.Equal("fail", mgr.Get("token?action=records&token=" + token));
             Assert.Equal("ok", mgr.Post("token?action=logout", "userAccount=tok&token=" + token));
             Assert.Equal("fail", mgr.Post("token?action=logout", "userAccount=tok&token=" + token));
@@ -207,7 +208,7 @@ namespace pbxrecord.Tests
         {
             foreach (int t in new[] { 100, 200, 300 })
             {
-                MyDB.ExecuteSql(string.Format("insert into record_count values ({0}, 1, 2, 3, 4, 5)", t));
+                DbHelperSQLite.ExecuteSql("insert into record_count values (@time, 1, 2, 3, 4, 5)", new SQLiteParameter("@time", t));
             }
             var rows = System.Xml.Linq.XDocument.Parse(mgr.Get("records?action=stat&from=100&to=300")).Root.Elements("REC_COUNT").ToList();
             Assert.Equal(new[] { "100", "200" }, rows.Select(r => (string)r.Element("time")));

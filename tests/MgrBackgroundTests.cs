@@ -155,7 +155,8 @@ namespace pbxrecord.Tests
             Assert.Equal("rec", File.ReadAllText(Path.Combine(remote, "301_302_20240601-101010_1.wav")));
             Assert.Single(Directory.GetFiles(remote, "*_Record_*.log"));
             Assert.Equal(MyDB.GetSingle("select max(rowid) from records").ToString(), App.Config.FSPUploadRecordID);
-            Assert.Equal(1, Count(string.Format("select count from historycount where device='updev' and date='{0}'", DateTime.Now.ToString("yyyy/MM/dd"))));
+            Assert.Equal(1, Convert.ToInt32(DbHelperSQLite.Query("select count from historycount where device='updev' and date=@date",
+                new SQLiteParameter("@date", DateTime.Now.ToString("yyyy/MM/dd"))).Tables[0].Rows[0][0]));
             Assert.Single(Directory.GetFiles(remote, "*_Stat_*.log"));
         }
 

@@ -12,16 +12,7 @@ namespace pbxcommon
     public class AppConfig
     {
         private static readonly object fileLock = new object();
-        private readonly string path;
-
-        public AppConfig() : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbxrecord.ini"))
-        {
-        }
-
-        public AppConfig(string file)
-        {
-            path = file;
-        }
+        private readonly string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbxrecord.ini");
 
         List<string> ReadLines()
         {
