@@ -35,8 +35,7 @@ namespace pbxstart
             int.TryParse(App.max_conn, out maxConn);
             // The connection bar shows the latest row of today's stat.
             int today = StatusDlg.ConvertDateTimeInt(DateTime.Today);
-            REC_COUNT latest = REC_COUNT.GetFromXML(HttpRequest.Get(string.Format("{0}/pbxmgr/records?action=stat&from={1}&to={2}",
-                App.pbxMgrURL, today, today + 86400))).OrderBy(r => r.time).LastOrDefault();
+            REC_COUNT latest = REC_COUNT.GetStat(today, today + 86400).OrderBy(r => r.time).LastOrDefault();
             tabStatus.Content = new StatusDlg(new REC_COUNT { max_conn = maxConn, avg_conn = latest == null ? 0 : latest.avg_conn });
             UpdateDevices();
             show_license();

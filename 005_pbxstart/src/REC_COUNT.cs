@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
+using pbxcommon;
 
 namespace pbxstart
 {
@@ -16,6 +17,14 @@ namespace pbxstart
         public int recv_count { get; set; }
         public int finish_count { get; set; }
         public int record_count { get; set; }
+
+        /// <summary>
+        /// pbxmgr's record_count rows with from &lt;= time &lt; to.
+        /// </summary>
+        public static List<REC_COUNT> GetStat(int from, int to)
+        {
+            return GetFromXML(HttpRequest.Get(string.Format("{0}/pbxmgr/records?action=stat&from={1}&to={2}", App.pbxMgrURL, from, to)));
+        }
 
         /// <summary>
         /// Rows of a "records?action=stat" reply; an empty list when it cannot be read.

@@ -48,8 +48,7 @@ namespace pbxstart
             var records = new ObservableCollection<REC_COUNT>();
             var fromTime = ConvertDateTimeInt(DateSelStart.SelectedDate.Value);
             var toTime = ConvertDateTimeInt(DateSelEnd.SelectedDate.Value) + 86400;
-            string resp = HttpRequest.Get(string.Format("{0}/pbxmgr/records?action=stat&from={1}&to={2}", App.pbxMgrURL, fromTime, toTime));
-            foreach (REC_COUNT rec in REC_COUNT.GetFromXML(resp))
+            foreach (REC_COUNT rec in REC_COUNT.GetStat(fromTime, toTime))
             {
                 records.Add(rec);
             }
