@@ -79,14 +79,19 @@ namespace pbxrecord.Tests
             Assert.Equal("fail", mgr.Get("nothing"));
         }
 
-        [Fact]
-        public void CheckDBVer_UpgradesAnOlderDatabase()
+        [Theory]
+        [InlineData("CREATE TABLE version(Info varchar(10),Time varchar(20), id varchar(20)); INSERT INTO version (Info) VALUES('1.0.7');")]
+        [InlineData("CREATE TABLE version(Info varchar(10),Time varchar(20), id varchar(20)); INSERT INTO version (Info) VALUES('1.0.6');" +
+                    "CREATE TABLE devices(id INTEGER, name TEXT); CREATE TABLE p2pdevices(id INTEGER, name TEXT);")]
+        [InlineData("CREATE TABLE devices(id INTEGER, name TEXT, address TEXT, domain TEXT, password TEXT, mac TEXT);" +
+                    "CREATE TABLE records(device text, cpn text, cdpn text, retime text, duration text, filename text, fullpath text NOT NULL, flag BOOLEAN DEFAULT 1);")]
+        public void CheckDBVer_UpgradesAnOlderDatabase(string oldSchema)
         {
             string old = DbHelperSQLite.connectionString;
             DbHelperSQLite.connectionString = "Data Source=" + Path.Combine(CommonTests.TempDir(), "old.db");
             try
             {
-                DbHelperSQLite.ExecuteSql("CREATE TABLE version(Info varchar(10),Time varchar(20), id varchar(20)); INSERT INTO version (Info) VALUES('1.0.7');");
+                DbHelperSQLite.ExecuteSql(oldSchema);
                 MyDB.CheckDBVer();
                 Assert.Equal("1.0.9", DbHelperSQLite.GetSingle("select Info from version"));
                 Assert.Equal("all", DbHelperSQLite.GetSingle("select ExtensionInfo from userinfo where UserName='admin'"));
@@ -103,9 +108,11 @@ namespace pbxrecord.Tests
             Assert.Equal("ok", mgr.Post("login", "userAccount=admin&userPassword=123456"));
             Assert.Equal("fail", mgr.Post("login", "userAccount=admin&userPassword=wrong"));
             Assert.Equal("fail", mgr.Post("login", "userAccount=&userPassword="));
+            Assert.Equal("fail", mgr.Post("login", "userAccount=admin&userPassword=UserPassword"));
             Assert.Equal("ok", mgr.Post("user?action=add", "userName=bob&userPassword=pw&extAccountManage=201;202"));
             Assert.Equal("fail", mgr.Post("user?action=add", "userName=bob&userPassword=pw&extAccountManage=201"));
             Assert.Contains("bob,pw,201;202", mgr.Get("user").Split('&'));
+            Assert.Equal("fail", mgr.Post("user?action=update", "userName=admin&userPassword=pw2&extAccountManage=all&oldUserName=bob"));
             Assert.Equal("ok", mgr.Post("user?action=update", "userName=rob&userPassword=pw2&extAccountManage=all&oldUserName=bob"));
             Assert.Contains("rob,pw2,all", mgr.Get("user").Split('&'));
             Assert.Equal("fail", mgr.Post("user?action=update", "userName=x&userPassword=p&extAccountManage=&oldUserName=bob"));

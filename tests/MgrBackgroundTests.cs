@@ -76,6 +76,21 @@ namespace pbxrecord.Tests
         }
 
         [Fact]
+        public void FspListing_LongerThanThePipeIsReadWhole()
+        {
+            string remote = Path.Combine(mgr.FspRoot, "biglist");
+            Directory.CreateDirectory(remote);
+            for (int i = 0; i < 2000; i++)
+            {
+                Directory.CreateDirectory(Path.Combine(remote, "2024" + i));
+            }
+            Assert.EndsWith("[end]", FSPDown.fspcmd("-ip biglist:9531 -ls /").Trim());
+            FSPDown lister = new FSPDown("-ip biglist:9531 -ls /");
+            lister.Run();
+            Assert.Equal(2000, lister.dirs.Count);
+        }
+
+        [Fact]
         public void Downloads_BeyondRecordDownloadTaskWaitInTheQueue()
         {
             Device dev = new Device { ServerMAC = "QUEUED", ServerName = "queued" };

@@ -603,6 +603,7 @@ namespace pbxmgr
                                 sw.Close();
 
                                 addDeviceNameShow(deviceName);
+                                deviceName.Clear();
 
                                 System.IO.File.Move(destinationFilePath, string.Format("{0}\\Record_up_{1}{2}.log", destinationPath, timestamp, count));
                                 System.IO.File.Delete(cur_file);
@@ -872,7 +873,7 @@ namespace pbxmgr
             try
             {
                 int cnt = 0;
-                foreach (Device dev in DeviceManage.allDevices)
+                foreach (Device dev in DeviceManage.allDevices.ToList())
                 {
                     ++cnt;
                     if (dev.dectype == (int)DeviceType.DLINK_DWS1008)

@@ -243,6 +243,7 @@ namespace pbxmgr
                     oldDevice.RefreshLoad = true;
                 }
             }
+            reader.Close();
             //返写原始数据库不符合MAC地址规则的
             if (MyDB.ToDoSql.Count > 0)
             {
@@ -592,8 +593,8 @@ namespace pbxmgr
         private static string SendRequest(string strContent)
         {
             App.log.Debug(MaskPassword(strContent), null);
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((d, c, ch, sslerror) => { return true; });
             HttpWebRequest request = WebRequest.Create(strContent) as HttpWebRequest;
+            request.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((d, c, ch, sslerror) => { return true; });
             request.Method = "GET";
             request.Accept = "application/xml, text/xml, */*";
             request.KeepAlive = true;
@@ -627,7 +628,7 @@ namespace pbxmgr
             string cmd="";
             if (allDevices.Count > 0)
             {
-                foreach(Device dev in allDevices)
+                foreach(Device dev in allDevices.ToList())
                 {
                     if (dev.dectype == 1 || dev.dectype == 3)
                     {
@@ -638,8 +639,8 @@ namespace pbxmgr
                                 cmd = string.Format("{0}/xml?method=gw.config.get&name_id=48&name_id=698&name_id=398&name_id=603&name_id=597&pass={1}", dev.ServerAddress, dev.ServerPassword);
                                 App.log.Debug(MaskPassword(cmd), null);
                                 
-                                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((d, c, ch, sslerror) => { return true; });
                                 HttpWebRequest request = WebRequest.Create(cmd) as HttpWebRequest;
+                                request.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((d, c, ch, sslerror) => { return true; });
                                 request.Method = "GET";
                                 request.Accept = "application/xml, text/xml, */*";
                                 request.KeepAlive = true;

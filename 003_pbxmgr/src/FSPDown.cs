@@ -144,6 +144,8 @@ namespace pbxmgr
         }
       }
 
+      // Waits for the output handlers to read the last lines before the process is closed.
+      pro.WaitForExit();
       pro.Close();
     }
 
@@ -206,7 +208,7 @@ namespace pbxmgr
         return;
       }
       string[] dirs = downDir.Split(new char[]{'/', '\\'}, StringSplitOptions.RemoveEmptyEntries);
-      downDir = dirs.Last();
+      downDir = dirs.Length > 0 ? dirs.Last() : downDir;
     }
 
     void UpdateDevice()
@@ -341,9 +343,10 @@ namespace pbxmgr
           pro.StartInfo.Arguments = cmdpara;
           pro.Start();
           StreamReader fspinfo = pro.StandardOutput;
+          System.Threading.Tasks.Task<string> output = fspinfo.ReadToEndAsync();
 
-          // Waits up to 60 s and then another 100 s before killing. The output is read only
-          // afterwards.
+          // Waits up to 60 s and then another 100 s before killing. The output is read meanwhile,
+          // so a long output does not block the process.
           ret = pro.WaitForExit(60000);
 
           if (!ret)
@@ -356,7 +359,7 @@ namespace pbxmgr
             pro.Kill();
           }
 
-          retstr = fspinfo.ReadToEnd();
+          retstr = output.Result;
 
           pro.Close();
         }

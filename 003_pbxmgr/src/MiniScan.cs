@@ -24,6 +24,7 @@ namespace pbxmgr
         public int RecordCount;
 
         bool Concurrent;
+        volatile bool handling;
         Thread handleThread;
         ConcurrentQueue<string> pendingQueue;
 
@@ -88,7 +89,7 @@ namespace pbxmgr
                 {
                     if (Device.NewRecordFileHandle(DeviceName, f) == 1)
                     {
-                        RecordCount++;
+                        Interlocked.Increment(ref RecordCount);
                     }
                 }
             }
@@ -110,13 +111,15 @@ namespace pbxmgr
                 {
                     string fp;
 
+                    handling = true;
                     if(pendingQueue.TryDequeue(out fp))
                     {
                         if (Device.NewRecordFileHandle(DeviceName, fp) == 1)
                         {
-                            RecordCount++;
+                            Interlocked.Increment(ref RecordCount);
                         }
                     }
+                    handling = false;
 
                     idleTicks = 0;
                 }
@@ -149,7 +152,7 @@ namespace pbxmgr
             {
                 if (Device.NewRecordFileHandle(DeviceName, f) == 1)
                 {
-                    RecordCount++;
+                    Interlocked.Increment(ref RecordCount);
                 }
             }
         }
@@ -173,7 +176,7 @@ namespace pbxmgr
                 {
                     handlePending();
                 }
-                else if (pendingQueue.Count > 0)
+                else if (pendingQueue.Count > 0 || handling)
                 {
                     Thread.Sleep(1000);
                 }

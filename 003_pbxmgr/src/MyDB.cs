@@ -50,7 +50,8 @@ namespace pbxmgr
         if (ds.Tables.Count > 0)
         {
           // A missing version table makes the query throw. A table with no rows makes Rows[0]
-          // throw. In both cases version stays "" and the catch below runs a full initialisation.
+          // throw. In both cases version stays "" and the catch below runs UpdateDb(""), which
+          // initialises a database with no tables and upgrades one from before 1.0.1.
           version = (string)ds.Tables[0].Rows[0][0];
         }
         // Versions are compared as strings, not numerically, so this holds only while every part
@@ -85,9 +86,9 @@ namespace pbxmgr
       ArrayList sqlList = new ArrayList();
       string sql = "";
       App.log.Debug("current db version " + version);
-      // New database: creates every table at its current shape and records DBVER in a new version
-      // row.
-      if (version == "")
+      // New database (no records table yet): creates every table at its current shape and records
+      // DBVER in a new version row.
+      if (version == "" && !DbHelperSQLite.Exists("select name from sqlite_master where type='table' and name='records'"))
       {
         App.log.Debug("pbxrecorddb need init the info of version - {0}", MyDB.DBVER);
         sql = "CREATE TABLE version(Info varchar(10),Time varchar(20), id varchar(20));";
@@ -138,9 +139,8 @@ namespace pbxmgr
         sql = "INSERT INTO userinfo (UserName,UserPassword,ExtensionInfo) VALUES('admin','123456','all');";
         sqlList.Add(sql);
 
-        // Setting the version to "1.0.8" makes the first run of the chain below skip every branch
-        // except the last one, which matches "1.0.8".
-        version = "1.0.8";
+        // Setting the version to DBVER makes the chain below skip every branch.
+        version = MyDB.DBVER;
 
         // The initial schema is committed here as its own batch, separate from the upgrade batch
         // run at the end of the method.
@@ -149,8 +149,9 @@ namespace pbxmgr
 
       }
       // Only one branch of this else-if chain runs. Each branch therefore repeats every step of
-      // the newer branches below it, so a database at any old version reaches the current shape in
-      // one pass. A new step must be added to every earlier branch as well as its own.
+      // the newer branches below it, so a database at any old version reaches the 1.0.7 shape in
+      // one pass. A new step must be added to every earlier branch as well as its own. The 1.0.9
+      // step after the chain runs for every version below 1.0.9.
       if (String.Compare(version, "1.0.1") < 0)
       {
         App.log.Debug("pbxrecorddb need update the info of version - 1.0.1");
@@ -350,7 +351,7 @@ namespace pbxmgr
         sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
-      else if(String.Compare(version, "1.0.8") < 0 || String.Compare(version, "1.0.9") < 0)
+      if(String.Compare(version, "1.0.8") < 0 || String.Compare(version, "1.0.9") < 0)
       {
         App.log.Debug("pbxrecorddb need update the info of version - 1.0.9");
         sql = "CREATE TABLE userinfo(id INTEGER PRIMARY KEY   AUTOINCREMENT,UserName varchar(10),UserPassword varchar(20),ExtensionInfo varchar(100),Token varchar(50),LoginTime TEXT);";
@@ -382,16 +383,21 @@ namespace pbxmgr
     /// </summary>
     /// <param name="sql"></param>
     /// <returns></returns>
-    public static bool Exist(string sql)
+    public static bool Exist(string sql, params SQLiteParameter[] parameters)
     {
       if (MyDB.UsingSQLite)
       {
-        return DbHelperSQLite.Exists(sql);
+        return DbHelperSQLite.Exists(sql, parameters);
       }
       else
       {
-        return DbHelperSQL.Exists(sql);
+        return DbHelperSQL.Exists(sql, SqlParameters(parameters));
       }
+    }
+
+    static SqlParameter[] SqlParameters(SQLiteParameter[] parameters)
+    {
+      return Array.ConvertAll(parameters, p => new SqlParameter(p.ParameterName, p.Value));
     }
 
     /// <summary>
@@ -399,18 +405,18 @@ namespace pbxmgr
     /// </summary>
     /// <param name="sql"></param>
     /// <returns></returns>
-    public static void ExecuteSql(string sql)
+    public static void ExecuteSql(string sql, params SQLiteParameter[] parameters)
     {
       App.log.Debug("execute sql:{0}", sql);
       try
       {
         if (MyDB.UsingSQLite)
         {
-          DbHelperSQLite.ExecuteSql(sql);
+          DbHelperSQLite.ExecuteSql(sql, parameters);
         }
         else
         {
-          DbHelperSQL.ExecuteSql(sql);
+          DbHelperSQL.ExecuteSql(sql, SqlParameters(parameters));
         }
       }
       catch(Exception e)

@@ -50,11 +50,6 @@ namespace pbxmgr
 			return result;
 		}
 
-        private static string SqlValue(string value)
-        {
-            return value == null ? null : value.Replace("\"", "\"\"");
-        }
-
         private static string SqlLiteral(string value)
         {
             return value == null ? null : value.Replace("'", "''");
@@ -62,14 +57,15 @@ namespace pbxmgr
 
         public static bool AddUploadDevicenfo(string devicename)
         {
-            String SQL = String.Format("select name from devices where name=\"{0}\";", SqlValue(devicename));
-            if (MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@name", devicename);
+            String SQL = "select name from devices where name=@name;";
+            if (MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("insert into devices (name) values (\"{0}\");", SqlValue(devicename));
+            SQL = "insert into devices (name) values (@name);";
             lock(App.dblock) {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name);
             }
             return true;
         }
@@ -77,11 +73,11 @@ namespace pbxmgr
         public static bool CheckUserInfo(string userAccount, string userPassword)
         {
             App.log.Debug("user:{0}", userAccount);
-            object obj = DbHelperSQLite.GetSingle(String.Format("select UserName,UserPassword from userinfo where UserName=\"{0}\" and UserPassword=\"{1}\";", SqlValue(userAccount), SqlValue(userPassword)));
+            object obj = DbHelperSQLite.GetSingle("select UserName,UserPassword from userinfo where UserName=@user and UserPassword=@pass;", new SQLiteParameter("@user", userAccount), new SQLiteParameter("@pass", userPassword));
             App.log.Debug("result:{0}", (string)obj);
             if ((string)obj == userAccount)
             {
-                object authorityobj = DbHelperSQLite.GetSingle(String.Format("select ExtensionInfo from userinfo where UserName=\"{0}\" and UserPassword=\"{1}\";", SqlValue(userAccount), SqlValue(userPassword)));
+                object authorityobj = DbHelperSQLite.GetSingle("select ExtensionInfo from userinfo where UserName=@user and UserPassword=@pass;", new SQLiteParameter("@user", userAccount), new SQLiteParameter("@pass", userPassword));
                 App.log.Debug("authority_result:{0}", (string)authorityobj);
                 return true;
             }
@@ -89,8 +85,8 @@ namespace pbxmgr
         }
         public static bool CheckUserLogin(string userAccount, string nowTime)
         {
-            string sqls = String.Format("select Token from userinfo where UserName=\"{0}\";", SqlValue(userAccount));
-            object resultExist = DbHelperSQLite.GetSingle(sqls);
+            string sqls = "select Token from userinfo where UserName=@user;";
+            object resultExist = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount));
             App.log.Debug("resultExist :{0}", !string.IsNullOrEmpty((string)resultExist));
             if (string.IsNullOrEmpty((string)resultExist))
             {
@@ -103,9 +99,9 @@ namespace pbxmgr
             DateTime beforeDT = dt.AddMinutes(addTime);
             string endTime = beforeDT.ToString("yyyy-MM-dd HH:mm:ss");
 
-            sqls = String.Format("select Token from userinfo where UserName=\"{0}\" and LoginTime > \"{1}\";", SqlValue(userAccount), endTime);
+            sqls = "select Token from userinfo where UserName=@user and LoginTime > @time;";
             App.log.Debug("test CheckUserLogin sqls :{0}", sqls);
-            object result = DbHelperSQLite.GetSingle(sqls);
+            object result = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount), new SQLiteParameter("@time", endTime));
             if (string.IsNullOrEmpty((string)result))
             {
                 //用户最近登录时间大于保存的时间
@@ -116,16 +112,16 @@ namespace pbxmgr
         }
         public static bool CheckUserLogOut(string userAccount,string token)
         {
-            string sqls = String.Format("select UserName from userinfo where UserName=\"{0}\" and Token=\"{1}\";", SqlValue(userAccount), SqlValue(token));
+            string sqls = "select UserName from userinfo where UserName=@user and Token=@token;";
          
-            object obj = DbHelperSQLite.GetSingle(sqls);
+            object obj = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount), new SQLiteParameter("@token", token));
             App.log.Debug("result:{0}", (string)obj);
             if ((string)obj == userAccount)
             {
-                sqls = String.Format("update userinfo set Token=\"{0}\",LoginTime=\"{1}\" where UserName=\"{2}\";", String.Empty,string.Empty,SqlValue(userAccount));
+                sqls = "update userinfo set Token='',LoginTime='' where UserName=@user;";
                 lock (App.dblock)
                 {
-                    MyDB.ExecuteSql(sqls);
+                    MyDB.ExecuteSql(sqls, new SQLiteParameter("@user", userAccount));
                 }
                 return true;
             }
@@ -133,10 +129,10 @@ namespace pbxmgr
         }
         public static bool SetUserLoginToken(string userAccount, string token,string loginTime)
         {
-            string sqls = String.Format("update userinfo set Token=\"{0}\",LoginTime=\"{1}\" where UserName=\"{2}\";",SqlValue(token),SqlValue(loginTime),SqlValue(userAccount));
+            string sqls = "update userinfo set Token=@token,LoginTime=@time where UserName=@user;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(sqls);
+                MyDB.ExecuteSql(sqls, new SQLiteParameter("@token", token), new SQLiteParameter("@time", loginTime), new SQLiteParameter("@user", userAccount));
             }
             return true;
         }
@@ -158,7 +154,7 @@ namespace pbxmgr
             List<int> personNumsList = new List<int>();
             foreach(string t in classNamelist)
             {
-                SQLiteDataReader reader_tmp = DbHelperSQLite.ExecuteReader(string.Format("select count(ClassName) from personinfo where ClassName=\"{0}\";", SqlValue(t)));
+                SQLiteDataReader reader_tmp = DbHelperSQLite.ExecuteReader("select count(ClassName) from personinfo where ClassName=@class;", new SQLiteParameter("@class", t));
                 reader_tmp.Read();
                 personNumsList.Add(reader_tmp.GetInt32(0));
                 reader_tmp.Close();
@@ -171,42 +167,45 @@ namespace pbxmgr
         }
         public static bool AddClassInfo(string classname)
         {
-            String SQL = String.Format("select ClassName from organizationinfo where ClassName=\"{0}\";", SqlValue(classname));
-            if (MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@class", classname);
+            String SQL = "select ClassName from organizationinfo where ClassName=@class;";
+            if (MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("insert into organizationinfo (OrganizationName,ClassName) values (\"{0}\",\"{1}\");", App.Config.CompanyName,  SqlValue(classname));
+            SQL = "insert into organizationinfo (OrganizationName,ClassName) values (@company,@class);";
             lock(App.dblock) {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, new SQLiteParameter("@company", App.Config.CompanyName), name);
             }
             return true;
         }
         public static bool DeleteClassInfo(string classname)
         {
-            String SQL = String.Format("select ClassName from organizationinfo where ClassName=\"{0}\";", SqlValue(classname));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@class", classname);
+            String SQL = "select ClassName from organizationinfo where ClassName=@class;";
+            if (!MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("delete from organizationinfo where ClassName=\"{0}\";", SqlValue(classname));
+            SQL = "delete from organizationinfo where ClassName=@class;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name);
             }
             return true;
         }
         public static bool UpdateClassInfo(string oldclassname,string newclassname)
         {
-            String SQL = String.Format("select ClassName from organizationinfo where ClassName=\"{0}\";", SqlValue(oldclassname));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter oldname = new SQLiteParameter("@old", oldclassname);
+            String SQL = "select ClassName from organizationinfo where ClassName=@old;";
+            if (!MyDB.Exist(SQL, oldname))
             {
                 return false;
             }
-            SQL = String.Format("update organizationinfo set ClassName=\"{0}\" where ClassName=\"{1}\";", SqlValue(newclassname),SqlValue(oldclassname));
+            SQL = "update organizationinfo set ClassName=@new where ClassName=@old;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, new SQLiteParameter("@new", newclassname), oldname);
             }
             return true;
         }
@@ -214,7 +213,7 @@ namespace pbxmgr
         //具体班级内的人信息
         public static string GetPersonInfo(string classname)
         {
-            SQLiteDataReader reader = DbHelperSQLite.ExecuteReader(String.Format("select PersonName,ExtAccount,Position,PersonPhone,Remark from personinfo where ClassName=\"{0}\";", SqlValue(classname)));
+            SQLiteDataReader reader = DbHelperSQLite.ExecuteReader("select PersonName,ExtAccount,Position,PersonPhone,Remark from personinfo where ClassName=@class;", new SQLiteParameter("@class", classname));
             List<string> perinfolist = new List<string>();
             while (reader.Read())
             {
@@ -238,73 +237,80 @@ namespace pbxmgr
 
         public static bool DeletePersonInfo(string personname)
         {
-            String SQL = String.Format("select PersonName from personinfo where PersonName=\"{0}\";", SqlValue(personname));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@name", personname);
+            String SQL = "select PersonName from personinfo where PersonName=@name;";
+            if (!MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("delete from personinfo where PersonName=\"{0}\";", SqlValue(personname));
+            SQL = "delete from personinfo where PersonName=@name;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name);
             }
             return true;
         }
         public static bool UpdatePersonInfo(string oldpersonname,string extaccount, string personname, string personphone, string personremark,string personposition)
         {
-            String SQL = String.Format("select PersonName from personinfo where PersonName=\"{0}\";", SqlValue(oldpersonname));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter oldname = new SQLiteParameter("@old", oldpersonname);
+            String SQL = "select PersonName from personinfo where PersonName=@old;";
+            if (!MyDB.Exist(SQL, oldname))
             {
                 return false;
             }
-            SQL = String.Format("update personinfo set ExtAccount=\"{0}\",PersonName=\"{1}\",PersonPhone=\"{2}\",Remark=\"{3}\",Position=\"{5}\"  where PersonName=\"{4}\";", SqlValue(extaccount),SqlValue(personname),SqlValue(personphone),SqlValue(personremark),SqlValue(oldpersonname),SqlValue(personposition));
+            SQL = "update personinfo set ExtAccount=@ext,PersonName=@name,PersonPhone=@phone,Remark=@remark,Position=@position  where PersonName=@old;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, new SQLiteParameter("@ext", extaccount), new SQLiteParameter("@name", personname), new SQLiteParameter("@phone", personphone),
+                                new SQLiteParameter("@remark", personremark), oldname, new SQLiteParameter("@position", personposition));
             }
             return true;
         }
         public static bool AddPersonInfo(string extaccount, string personname, string personphone, string personremark,string classname,string personposition)
         {
-            String SQL = String.Format("select PersonName from personinfo where PersonName=\"{0}\";", SqlValue(personname));
+            SQLiteParameter name = new SQLiteParameter("@name", personname);
+            String SQL = "select PersonName from personinfo where PersonName=@name;";
             App.log.Debug("{0}", SQL);
-            if (MyDB.Exist(SQL))
+            if (MyDB.Exist(SQL, name))
             {
                 return false;
             }
             App.log.Debug("AddPersonInfo className;{0}", classname);
-            SQL = String.Format("insert into personinfo (ExtAccount,PersonName,PersonPhone,Position,OrganizationName,ClassName,Remark) values (\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\",\"{6}\");", SqlValue(extaccount), SqlValue(personname), SqlValue(personphone),SqlValue(personposition),App.Config.CompanyName, SqlValue(classname), SqlValue(personremark));
+            SQL = "insert into personinfo (ExtAccount,PersonName,PersonPhone,Position,OrganizationName,ClassName,Remark) values (@ext,@name,@phone,@position,@company,@class,@remark);";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, new SQLiteParameter("@ext", extaccount), name, new SQLiteParameter("@phone", personphone), new SQLiteParameter("@position", personposition),
+                                new SQLiteParameter("@company", App.Config.CompanyName), new SQLiteParameter("@class", classname), new SQLiteParameter("@remark", personremark));
             }
             return true;
         }
         public static bool AddUserInfo(string username, string password, string extaccountmanage)
         {
-            String SQL = String.Format("select UserName from userinfo where UserName=\"{0}\";", SqlValue(username));
-            if (MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@name", username);
+            String SQL = "select UserName from userinfo where UserName=@name;";
+            if (MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("insert into userinfo (UserName,UserPassword,ExtensionInfo) values (\"{0}\",\"{1}\",\"{2}\");", SqlValue(username), SqlValue(password), SqlValue(extaccountmanage));
+            SQL = "insert into userinfo (UserName,UserPassword,ExtensionInfo) values (@name,@pass,@ext);";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name, new SQLiteParameter("@pass", password), new SQLiteParameter("@ext", extaccountmanage));
             }
             return true;
         }
         public static bool UpdateUserInfo(string username, string password, string extaccountmanage,string oldusername)
         {
-            String SQL = String.Format("select UserName from userinfo where UserName=\"{0}\";", SqlValue(oldusername));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@name", username), oldname = new SQLiteParameter("@old", oldusername);
+            String SQL = "select UserName from userinfo where UserName=@old;";
+            if (!MyDB.Exist(SQL, oldname) || (username != oldusername && MyDB.Exist("select UserName from userinfo where UserName=@name;", name)))
             {
                 return false;
             }
-            SQL = String.Format("update userinfo set UserName=\"{0}\",UserPassword=\"{1}\",ExtensionInfo=\"{2}\" where UserName=\"{3}\";", SqlValue(username), SqlValue(password), SqlValue(extaccountmanage),SqlValue(oldusername));
+            SQL = "update userinfo set UserName=@name,UserPassword=@pass,ExtensionInfo=@ext where UserName=@old;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name, new SQLiteParameter("@pass", password), new SQLiteParameter("@ext", extaccountmanage), oldname);
             }
             return true;
         }
@@ -326,15 +332,16 @@ namespace pbxmgr
 
         public static bool DeleteUserInfo(string username)
         {
-            String SQL = String.Format("select UserName from userinfo where UserName=\"{0}\";", SqlValue(username));
-            if (!MyDB.Exist(SQL))
+            SQLiteParameter name = new SQLiteParameter("@name", username);
+            String SQL = "select UserName from userinfo where UserName=@name;";
+            if (!MyDB.Exist(SQL, name))
             {
                 return false;
             }
-            SQL = String.Format("delete from userinfo where UserName=\"{0}\";", SqlValue(username));
+            SQL = "delete from userinfo where UserName=@name;";
             lock (App.dblock)
             {
-                MyDB.ExecuteSql(SQL);
+                MyDB.ExecuteSql(SQL, name);
             }
             return true;
         }
@@ -343,6 +350,10 @@ namespace pbxmgr
         {
             string result = "";
             string tmpContent = "";
+            if (extinfos.Count == 0)
+            {
+                return result;
+            }
             foreach (string t in extinfos)
             {
                 string content = String.Format("cpn='{0}' or cdpn='{0}'", SqlLiteral(t));
@@ -404,6 +415,10 @@ namespace pbxmgr
         {
             string result = "";
             string tmpContent = "";
+            if (extinfos.Count == 0)
+            {
+                return result;
+            }
             foreach (string t in extinfos)
             {
                 string content = String.Format("cpn='{0}' or cdpn='{0}'", SqlLiteral(t));
@@ -465,14 +480,14 @@ namespace pbxmgr
         public static bool GetToken(string token,string nowTime)
         {
             
-            if (MyDB.Exist(String.Format("select Token from userinfo where Token=\"{0}\";",SqlValue(token))))
+            if (MyDB.Exist("select Token from userinfo where Token=@token;", new SQLiteParameter("@token", token)))
             {
                 DateTime dt = Convert.ToDateTime(nowTime);
                 Double addTime = -10;   //延时限制
 
                 DateTime beforeDT = dt.AddMinutes(addTime);
                 string endTime = beforeDT.ToString("yyyy-MM-dd HH:mm:ss");
-                object obj = DbHelperSQLite.GetSingle(String.Format("select Token from userinfo where Token=\"{0}\" and LoginTime > \"{1}\";", SqlValue(token), endTime));
+                object obj = DbHelperSQLite.GetSingle("select Token from userinfo where Token=@token and LoginTime > @time;", new SQLiteParameter("@token", token), new SQLiteParameter("@time", endTime));
                 App.log.Debug("object result :{0}", !string.IsNullOrEmpty((string)obj));
 
                 if (string.IsNullOrEmpty((string)obj))
@@ -488,7 +503,7 @@ namespace pbxmgr
         
         public static string GetAuthority(string token)
         {
-            object result = DbHelperSQLite.GetSingle(String.Format("select ExtensionInfo from userinfo where Token=\"{0}\";",SqlValue(token)));
+            object result = DbHelperSQLite.GetSingle("select ExtensionInfo from userinfo where Token=@token;", new SQLiteParameter("@token", token));
             if (string.IsNullOrEmpty((string)result))
             {
                 return string.Empty;

@@ -26,7 +26,7 @@ namespace pbxmgr
 
             if (args.Length > 0 && args[0].Equals("n"))
             {
-                testRecord(args[1]);
+                testRecord(args.Length > 1 ? args[1] : "");
                 return;
             }
 
@@ -55,7 +55,7 @@ namespace pbxmgr
 		public static void testHttp()
 		{
             
-            pbxcommon.RecordRequest req = new RecordRequest("select * form records", 0, 2);
+            pbxcommon.RecordRequest req = new RecordRequest("select * from records", 0, 2);
             String recordsXML = req.GetRecordsXML();
             System.Console.WriteLine("get {0} records", recordsXML);
             System.Console.WriteLine("get count {0}", req.GetCount());

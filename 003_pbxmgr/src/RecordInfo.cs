@@ -40,7 +40,7 @@ namespace pbxmgr
             }
             cpn = str3[0];
             cdpn = str3[1];
-            if (str3[2].Length > 13)
+            if (str3[2].Length > 14)
             {
                 retime = string.Format("{0}/{1}/{2} {3}:{4}:{5}", str3[2].Substring(0, 4),
                                                     str3[2].Substring(4, 2),
@@ -115,9 +115,10 @@ namespace pbxmgr
             }
             if (info.Extension == ".mp3")
             {
+                FileStream fs = null;
                 try
                 {
-                    FileStream fs = info.OpenRead();
+                    fs = info.OpenRead();
                     if (fs.ReadByte() == 0xFF)
                     {
                         fs.ReadByte();
@@ -135,6 +136,8 @@ namespace pbxmgr
                 {
                     App.log.DebugFormat( "audioLen open {0} fail {1}", info.FullName, ex.Message);
                     FileTime = info.Length / 1000;
+                    if (fs != null)
+                        fs.Close();
                 }
             }
             else
@@ -144,7 +147,7 @@ namespace pbxmgr
                     FileStream ffs = info.OpenRead();
                     ffs.Seek(28, SeekOrigin.Begin);
                     int i1 = ffs.ReadByte();
-                    int i2 = (ffs.ReadByte() << 8) + i1;
+                    int i2 = i1 + (ffs.ReadByte() << 8) + (ffs.ReadByte() << 16) + (ffs.ReadByte() << 24);
                     if (i2 <= 0)
                     {
                         App.log.Warn("audioLen file {0} header is invalid", info.FullName);

@@ -12,13 +12,14 @@ namespace pbxmgr.Utils
     {
         public static string connectionString = "";
 
-        public static int ExecuteSql(string sql)
+        public static int ExecuteSql(string sql, params SqlParameter[] parameters)
         {
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
                 using (SqlCommand cmd = new SqlCommand(sql, conn))
                 {
+                    cmd.Parameters.AddRange(parameters);
                     return cmd.ExecuteNonQuery();
                 }
             }
@@ -39,22 +40,23 @@ namespace pbxmgr.Utils
             }
         }
 
-        public static object GetSingle(string sql)
+        public static object GetSingle(string sql, params SqlParameter[] parameters)
         {
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
                 using (SqlCommand cmd = new SqlCommand(sql, conn))
                 {
+                    cmd.Parameters.AddRange(parameters);
                     object obj = cmd.ExecuteScalar();
                     return (obj == null || obj is DBNull) ? null : obj;
                 }
             }
         }
 
-        public static bool Exists(string sql)
+        public static bool Exists(string sql, params SqlParameter[] parameters)
         {
-            return GetSingle(sql) != null;
+            return GetSingle(sql, parameters) != null;
         }
 
         public static void ExecuteSqlTran(ArrayList sqlStringList)

@@ -52,13 +52,13 @@ namespace pbxmgr.Utils
         /// <summary>
         /// The reader closes its connection when it is closed.
         /// </summary>
-        public static SQLiteDataReader ExecuteReader(string sql)
+        public static SQLiteDataReader ExecuteReader(string sql, params SQLiteParameter[] parameters)
         {
             SQLiteConnection conn = new SQLiteConnection(connectionString);
             try
             {
                 conn.Open();
-                return new SQLiteCommand(sql, conn).ExecuteReader(CommandBehavior.CloseConnection);
+                return NewCommand(conn, sql, parameters).ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch
             {
@@ -70,12 +70,12 @@ namespace pbxmgr.Utils
         /// <summary>
         /// First column of the first row, or null when there is no row or the value is NULL.
         /// </summary>
-        public static object GetSingle(string sql)
+        public static object GetSingle(string sql, params SQLiteParameter[] parameters)
         {
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
-                using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
+                using (SQLiteCommand cmd = NewCommand(conn, sql, parameters))
                 {
                     object obj = cmd.ExecuteScalar();
                     return (obj == null || obj is DBNull) ? null : obj;
@@ -83,9 +83,9 @@ namespace pbxmgr.Utils
             }
         }
 
-        public static bool Exists(string sql)
+        public static bool Exists(string sql, params SQLiteParameter[] parameters)
         {
-            return GetSingle(sql) != null;
+            return GetSingle(sql, parameters) != null;
         }
 
         /// <summary>
