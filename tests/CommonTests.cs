@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using pbxcommon;
@@ -183,6 +184,46 @@ namespace pbxrecord.Tests
             PbxService.pbxService.HandleCmdMsg("127.0.0.1:5001", "startRun", out resp);
             Assert.True(PbxService.pbxService.doCheckServer);
             Assert.Equal(10, PbxService.pbxService.keepAlive.DiscoveryCount);
+        }
+
+        [Fact]
+        public void PbxService_ListensOnLoopbackOnceItsBusyPortIsFree()
+        {
+            int port = FreePort();
+            FieldInfo servicePort = typeof(PbxService.UDPService).GetField("servicePort", BindingFlags.NonPublic | BindingFlags.Instance);
+            servicePort.SetValue(PbxService.pbxService.udpServ, port);
+            MethodInfo heartBeatCheck = typeof(PbxService.pbxService).GetMethod("serviceHeartBeatCheck", BindingFlags.NonPublic | BindingFlags.Instance);
+            PbxService.pbxService service = new PbxService.pbxService();
+            Thread run = new Thread(() => heartBeatCheck.Invoke(service, null));
+            using (Socket busy = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                busy.ExclusiveAddressUse = true;
+                busy.Bind(new IPEndPoint(IPAddress.Any, port));
+                run.IsBackground = true;
+                run.Start();
+                Thread.Sleep(1500);
+            }
+            using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                client.Client.ReceiveTimeout = 1000;
+                byte[] data = Encoding.Default.GetBytes("debug:test");
+                string reply = null;
+                for (int i = 0; i < 30 && reply == null; i++)
+                {
+                    client.Send(data, data.Length, "127.0.0.1", port);
+                    try
+                    {
+                        IPEndPoint from = null;
+                        reply = Encoding.Default.GetString(client.Receive(ref from));
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                }
+                Assert.Equal("pbxService test response", reply);
+            }
+            Socket sock = (Socket)typeof(PbxService.UDPService).GetField("connSock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PbxService.pbxService.udpServ);
+            Assert.Equal(IPAddress.Loopback, ((IPEndPoint)sock.LocalEndPoint).Address);
         }
     }
 }

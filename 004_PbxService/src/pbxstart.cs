@@ -84,6 +84,7 @@ namespace PbxService
 
         protected override void OnStop()
         {
+            task.Stop();
             eventLog.WriteEntry("pbxService stop", EventLogEntryType.Information);
             Log.Debug("WindowsService: pbxService Stopped");
         }
@@ -100,23 +101,31 @@ namespace PbxService
 
         private void taskHandle(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (!doCheckServer)
+            // A tick that comes while the last one still restarts a program is skipped.
+            if (!doCheckServer || !Monitor.TryEnter(task))
             {
                 return;
             }
-            if (!ServiceCheck.PbxrecordRunning())
+            try
             {
-                Log.Debug("will restart pbxrecord");
-                ServiceCheck.TryRestartPbxrecord();
-                keepAlive.RecordLastAlive = DateTime.Now;
+                if (!ServiceCheck.PbxrecordRunning())
+                {
+                    Log.Debug("will restart pbxrecord");
+                    ServiceCheck.TryRestartPbxrecord();
+                    keepAlive.RecordLastAlive = DateTime.Now;
+                }
+                if (!ServiceCheck.PbxmgrRunning())
+                {
+                    Log.Debug("will restart pbxmgr");
+                    ServiceCheck.TryRestartPbxmgr();
+                    keepAlive.MgrLastAlive = DateTime.Now;
+                }
+                checkHeartBeat();
             }
-            if (!ServiceCheck.PbxmgrRunning())
+            finally
             {
-                Log.Debug("will restart pbxmgr");
-                ServiceCheck.TryRestartPbxmgr();
-                keepAlive.MgrLastAlive = DateTime.Now;
+                Monitor.Exit(task);
             }
-            checkHeartBeat();
         }
 
         private void serviceHeartBeatCheck()
@@ -386,14 +395,20 @@ namespace PbxService
                 }
                 catch
                 {
+                    // A socket left unbound (the port was busy) is bound again.
                     Thread.Sleep(100);
+                    if (!connSock.IsBound)
+                    {
+                        bindServicePort();
+                    }
                 }
             } 
         }
 
         private void bindServicePort()
         {
-            EndPoint remote = new IPEndPoint(IPAddress.Any, servicePort);
+            // Only the programs on this machine talk to the service.
+            EndPoint remote = new IPEndPoint(IPAddress.Loopback, servicePort);
             if (connSock != null)
             {
                 connSock.Close();
