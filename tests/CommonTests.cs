@@ -81,7 +81,7 @@ namespace pbxrecord.Tests
         }
 
         [Fact]
-        public void DeviceInfo_XmlAndBinaryRoundTrip()
+        public void DeviceInfoAndRecordRequest_XmlAndBinaryRoundTrip()
         {
             DeviceInfo info = new DeviceInfo { DeviceMAC = "00AA", DeviceName = "gw", DeviceType = 2, TimeSpan = 3, Status = "strRemd82" };
             DeviceInfo xml = DeviceInfo.ReadFromXML(info.GetXMLString());
@@ -90,6 +90,7 @@ namespace pbxrecord.Tests
             Assert.Null(DeviceInfo.ReadFromXML("<bad"));
             DeviceInfo bin = DeviceInfo.ReadFromBinary(info.GetBinaryString());
             Assert.Equal("00AA", bin.DeviceMAC);
+            Assert.Equal("select 1", RecordRequest.ReadFromBinary(new RecordRequest("select 1", 0, 0).GetBinaryString()).sqlQuery);
         }
 
         [Fact]

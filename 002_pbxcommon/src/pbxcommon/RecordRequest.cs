@@ -40,6 +40,9 @@ namespace pbxcommon
             count = c;
         }
       
+        /// <summary>
+        /// Binary form as Base64 text, which ReadFromBinary reads back.
+        /// </summary>
         public string GetBinaryString()
         {
             string outStr = "";
@@ -50,12 +53,7 @@ namespace pbxcommon
 
 
                 bf.Serialize(ms, this);
-                using (StreamReader sReader = new StreamReader(ms, Encoding.UTF8))
-                {
-                    ms.Position = 0;
-                    outStr = sReader.ReadToEnd();
-                    sReader.Close();
-                }
+                outStr = Convert.ToBase64String(ms.ToArray());
                 ms.Close();
             }
             return outStr;
@@ -92,7 +90,7 @@ namespace pbxcommon
             RecordRequest outData = null;
             if (string.IsNullOrEmpty(binary))
             { return outData; }
-            using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(binary)))
+            using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(binary)))
             {
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Binder = new SingleTypeBinder(typeof(RecordRequest));
