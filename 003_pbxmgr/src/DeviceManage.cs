@@ -636,7 +636,7 @@ namespace pbxmgr
                         {
                             try
                             {
-                                cmd = string.Format("{0}/xml?method=gw.config.get&name_id=48&name_id=698&name_id=398&name_id=603&name_id=597&pass={1}", dev.ServerAddress, dev.ServerPassword);
+                                cmd = string.Format("{0}/xml?method=gw.config.get&name_id=48&name_id=698&name_id=398&name_id=603&name_id=597&pass={1}", dev.ServerAddress, Uri.EscapeDataString(dev.ServerPassword));
                                 App.log.Debug(MaskPassword(cmd), null);
                                 
                                 HttpWebRequest request = WebRequest.Create(cmd) as HttpWebRequest;
@@ -689,7 +689,7 @@ namespace pbxmgr
                                                 if (isPBX && value.Contains(oldIP))
                                                 {
                                                     string server = string.Format("{0}:{1}", newIP, App.Config.LOCAL_PORT);
-                                                    cmd = string.Format("{0}/xml?method=gw.config.set&id603={1}&pass={2}", dev.ServerAddress, server, dev.ServerPassword);
+                                                    cmd = string.Format("{0}/xml?method=gw.config.set&id603={1}&pass={2}", dev.ServerAddress, server, Uri.EscapeDataString(dev.ServerPassword));
                                                     SendRequest(cmd);
                                                 }
                                             }
@@ -698,7 +698,7 @@ namespace pbxmgr
                                                 if (!(isPBX || !value.Contains(oldIP)))
                                                 {
                                                     string server = string.Format("{0}:{1}", newIP, App.Config.LOCAL_PORT);
-                                                    cmd = string.Format("{0}/xml?method=gw.config.set&id597={1}&pass={2}", dev.ServerAddress, server, dev.ServerPassword);
+                                                    cmd = string.Format("{0}/xml?method=gw.config.set&id597={1}&pass={2}", dev.ServerAddress, server, Uri.EscapeDataString(dev.ServerPassword));
                                                     SendRequest(cmd);
                                                 }
                                             }

@@ -270,14 +270,15 @@ namespace pbxstart
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (!RMS)
-            {
-                ShowWarnning(Application.Current.FindResource("strErr5").ToString());
-            }
             // ExceptionObject need not be an Exception. In that case the cast gives null and the
             // event text is logged instead.
             string str = GetExceptionMsg(e.ExceptionObject as Exception, e.ToString());
             log.Error(str);
+            if (!RMS)
+            {
+                // The exception may come from any thread; the warning is shown on the UI thread.
+                Dispatcher.Invoke(new Action(() => ShowWarnning(Application.Current.FindResource("strErr5").ToString())));
+            }
 
             // Restart launches a new instance, and Kill then ends this one at once, with no
             // shutdown events. The warning dialog above is modal, so the restart waits until it is

@@ -359,12 +359,14 @@ namespace pbxstart
                 string stat = statAtt == null ? "" : statAtt.Value;
                 if (stat.Equals("ok"))
                 {
-                    // Dispatch relies on response shape. A config holding exactly one item is a
-                    // reply to the login probe or to one list query (48, 51, 7, 1, 4000, 4001,
-                    // 4020, 4021). Any other count is handled as a batch of per-line or global
-                    // values in the else branch. A batch query that returns a single item is
-                    // therefore routed here and matched only against the ids listed below.
-                    if (rspNode.SelectSingleNode("config").ChildNodes.Count == 1)
+                    // Dispatch relies on response shape. A config holding exactly one item of the
+                    // login probe or of one list query (48, 51, 7, 1, 4000, 4001, 4020, 4021) is
+                    // handled here. Anything else, a batch query that returns a single item
+                    // included, is handled as per-line or global values in the else branch.
+                    XmlNode first = rspNode.SelectSingleNode("config/item");
+                    string[] singleIds = { "48", "51", "7", "1", "4000", "4001", "4020", "4021" };
+                    if (rspNode.SelectSingleNode("config").ChildNodes.Count == 1 && first != null
+                        && Array.IndexOf(singleIds, XmlExtend.GetAttribute(first, "id", "").Trim()) >= 0)
                     {//登录或获取电话和中继
                         XmlNode node = rspNode.SelectSingleNode("config").SelectSingleNode("item");
                         if (node != null)

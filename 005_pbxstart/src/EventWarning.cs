@@ -56,10 +56,12 @@ namespace pbxstart
 
             //IP
             if (message.StartsWith("event:ipchange:")) {
-                // A "clean" message leaves the current address warning as it is; only other
-                // ipchange messages set it.
+                // A "clean" message clears the address warning; other ipchange messages set it.
                 if (!message.Contains("clean")) {
                     SetWarningMessage(WarningType.IPChange, Application.Current.FindResource("strRemd123").ToString());
+                }
+                else {
+                    SetWarningMessage(WarningType.IPChange, "");
                 }
                 return;
             }

@@ -158,7 +158,7 @@ namespace pbxstart
             }
 
             string url = string.Format("{0}/pbxmgr/login", App.pbxMgrURL);
-            string args = string.Format("userAccount={0}&userPassword={1}", username, password);
+            string args = string.Format("userAccount={0}&userPassword={1}", Uri.EscapeDataString(username), Uri.EscapeDataString(password));
             string result = HttpRequest.Post(url, args);
             App.log.Debug(result);
             // The server reply must be exactly "ok".

@@ -288,7 +288,7 @@ namespace pbxstart
             server.ServerPassword = txtPassword.Password;
 
             string strAddress = string.Format("{0}/", server.ServerAddress);
-            String strMethod = string.Format("xml?method=gw.config.get&id=48&id=7&pass={0}", server.ServerPassword);
+            String strMethod = string.Format("xml?method=gw.config.get&id=48&id=7&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
             
             txtInfo.Text = Application.Current.FindResource("strRemd148").ToString();
             httpWebSocket.GetHtmlUseSocket(strAddress + strMethod, null);
@@ -442,7 +442,7 @@ namespace pbxstart
             //兼容模式下，用户名密码为设备的固定密码，属性为服务端设备流媒体端口，公网ip为0.0.0.0，内网和公网端口均为0
             //非兼容模式下，设备自动开启srs流媒体服务器，设备用户名为SN，，密码为1114对应的值，属性不可改，公网ip为0.0.0.0，内网和公网端口均为0
             String strMethod = string.Format("xml?method=gw.config.get&name_id={0}&name_id={1}&name_id={2}&name_id={3}&name_id={4}&name_id={5}&name_id={6}&pass={7}",
-                                             1168, 398, 638, 1102, 1103, 603, 698, server.ServerPassword);
+                                             1168, 398, 638, 1102, 1103, 603, 698, Uri.EscapeDataString(server.ServerPassword ?? ""));
             httpWebSocket.GetHtmlUseSocket(strAddress + strMethod, null);
         }
         //获取内置的录像机录像设置
@@ -450,7 +450,7 @@ namespace pbxstart
         {
             string strAddress = string.Format("{0}/", server.ServerAddress);
 
-            String strMethod = string.Format("xml?method=gw.config.get&name_id={0}&name_id={1}&pass={2}",597,861, server.ServerPassword);
+            String strMethod = string.Format("xml?method=gw.config.get&name_id={0}&name_id={1}&pass={2}",597,861, Uri.EscapeDataString(server.ServerPassword ?? ""));
             httpWebSocket.GetHtmlUseSocket(strAddress + strMethod, null);
         }
         //设置独立录像机的录像设置
@@ -458,7 +458,7 @@ namespace pbxstart
         {
             string fromUrl = string.Format("{0}/xml?", server.ServerAddress);
             StringBuilder stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
-            stringBuilder.AppendFormat("&id1168=1&pass={0}", server.ServerPassword);
+            stringBuilder.AppendFormat("&id1168=1&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
 
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
             System.Threading.Thread.Sleep(40);
@@ -474,14 +474,14 @@ namespace pbxstart
             {
                 strheart = string.Format("&id698={0}", recFlag);
             }
-            stringBuilder.AppendFormat("&id398={0}&id603={1}&id1168=1{3}&pass={2}", cbxOpenFSP.IsChecked.Value ? 1 : 0, txtRecServer.Text, server.ServerPassword, strheart);
+            stringBuilder.AppendFormat("&id398={0}&id603={1}&id1168=1{3}&pass={2}", cbxOpenFSP.IsChecked.Value ? 1 : 0, txtRecServer.Text, Uri.EscapeDataString(server.ServerPassword ?? ""), strheart);
             
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
             System.Threading.Thread.Sleep(40);
             
             fromUrl = string.Format("{0}/xml?", server.ServerAddress);
             stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
-            stringBuilder.AppendFormat("&id1257=30&id2703=1,/tmp/Recorder/&pass={0}", server.ServerPassword);
+            stringBuilder.AppendFormat("&id1257=30&id2703=1,/tmp/Recorder/&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
             
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
             System.Threading.Thread.Sleep(40);
@@ -497,7 +497,7 @@ namespace pbxstart
             {
                 strheart = string.Format("&id861={0}", recFlag);
             }
-            stringBuilder.AppendFormat("&id861=0&id862=1&id597={0}{2}&pass={1}", txtRecServer.Text, server.ServerPassword, strheart);
+            stringBuilder.AppendFormat("&id861=0&id862=1&id597={0}{2}&pass={1}", txtRecServer.Text, Uri.EscapeDataString(server.ServerPassword ?? ""), strheart);
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
             System.Threading.Thread.Sleep(10);
         }
@@ -506,7 +506,7 @@ namespace pbxstart
         private void SetRestartOM()
         {
             string strAddress = string.Format("{0}/", server.ServerAddress);
-            String strMethod = string.Format("xml?method=gw.system.reboot&pass={0}", server.ServerPassword);
+            String strMethod = string.Format("xml?method=gw.system.reboot&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
 
             httpWebSocket.GetHtmlUseSocket(strAddress + strMethod, null);
         }

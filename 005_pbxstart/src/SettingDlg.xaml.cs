@@ -404,7 +404,7 @@ namespace pbxstart
                 App.ShowMessage(Application.Current.FindResource("strRemd147").ToString());
                 return;
             }
-            HttpRequest.Post(string.Format("{0}/pbxmgr/records?action=import&device={1}&path={2}", App.pbxMgrURL, txtimportdevice.Text,txtimportPath.Text), "");
+            HttpRequest.Post(string.Format("{0}/pbxmgr/records?action=import&device={1}&path={2}", App.pbxMgrURL, Uri.EscapeDataString(txtimportdevice.Text), Uri.EscapeDataString(txtimportPath.Text)), "");
             App.ShowMessage(Application.Current.FindResource("strRemd150").ToString());
             this.Close();
         }

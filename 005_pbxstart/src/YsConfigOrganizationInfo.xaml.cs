@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Input;
 using pbxcommon;
@@ -52,7 +53,8 @@ namespace pbxstart
             }
             string action = string.IsNullOrEmpty(personName) ? "add" : "update";
             string parameter = string.Format("extAccount={0}&personName={1}&personPhone={2}&personRemark={3}&className={4}&personPosition={5}&oldPersonName={6}",
-                txtExtAccount.Text, txtPersonName.Text, txtPhone.Text, txtRemark.Text, className, txtPosition.Text, personName);
+                Uri.EscapeDataString(txtExtAccount.Text), Uri.EscapeDataString(txtPersonName.Text), Uri.EscapeDataString(txtPhone.Text), Uri.EscapeDataString(txtRemark.Text),
+                Uri.EscapeDataString(className ?? ""), Uri.EscapeDataString(txtPosition.Text), Uri.EscapeDataString(personName ?? ""));
             string resp = HttpRequest.Post(string.Format("{0}/pbxmgr/person?action={1}", App.pbxMgrURL, action), parameter);
             if (resp != "ok")
             {

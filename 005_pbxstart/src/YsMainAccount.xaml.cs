@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using pbxcommon;
@@ -39,7 +40,7 @@ namespace pbxstart
             }
             string action = oldUserName == null ? "add" : "update";
             string parameter = string.Format("userName={0}&userPassword={1}&extAccountManage={2}&oldUserName={3}",
-                txtUserName.Text, txtPassword.Text, txtExtAccount.Text, oldUserName);
+                Uri.EscapeDataString(txtUserName.Text), Uri.EscapeDataString(txtPassword.Text), Uri.EscapeDataString(txtExtAccount.Text), Uri.EscapeDataString(oldUserName ?? ""));
             string resp = HttpRequest.Post(string.Format("{0}/pbxmgr/user?action={1}", App.pbxMgrURL, action), parameter);
             if (resp == "ok")
             {

@@ -68,7 +68,7 @@ namespace pbxstart
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
             string className = Convert.ToString((sender as Button).CommandParameter);
-            string resp = HttpRequest.Post(string.Format("{0}/pbxmgr/organization?action=delete", App.pbxMgrURL), string.Format("className={0}", className));
+            string resp = HttpRequest.Post(string.Format("{0}/pbxmgr/organization?action=delete", App.pbxMgrURL), string.Format("className={0}", Uri.EscapeDataString(className)));
             if (resp == "ok")
             {
                 initList();

@@ -57,21 +57,25 @@ namespace pbxstart
             // showing no staff.
             personInfos.Clear();
             lstViewSever.Items.Clear();
-            string url = string.Format("{0}/pbxmgr/person?action={1}", App.pbxMgrURL,ClassName);
+            string url = string.Format("{0}/pbxmgr/person?action={1}", App.pbxMgrURL, Uri.EscapeDataString(ClassName));
             String postResult = HttpRequest.Get(url);
             if (string.IsNullOrEmpty(postResult))
             {
                 return;
             }
-            // Records are separated by '=' and fields by ','. Each record must hold at least five
-            // fields, in the order name, extension, position, phone, remark; with no '=' the whole
-            // reply is one record.
+            // Records are separated by '=' and fields by ','. A record is shown when it holds at
+            // least five fields, in the order name, extension, position, phone, remark; with no '='
+            // the whole reply is one record.
             if (postResult.Contains("="))
             {
                 var postResults = postResult.Split('=');
                 foreach (var result in postResults)
                 {
                     var postResults2 = result.Split(',');
+                    if (postResults2.Length < 5)
+                    {
+                        continue;
+                    }
                     App.log.Debug("Remarkinfo:{0}", postResults2[4]);
                     var personinfo = new PersonInfo(postResults2[0], postResults2[1], postResults2[2], postResults2[3], postResults2[4]);
                     personInfos.Add(personinfo);
@@ -81,6 +85,10 @@ namespace pbxstart
             else
             {
                 var postResults = postResult.Split(',');
+                if (postResults.Length < 5)
+                {
+                    return;
+                }
                 App.log.Debug("Remarkinfo:{0}", postResults[4]);
                 var personinfo = new PersonInfo(postResults[0], postResults[1], postResults[2], postResults[3], postResults[4]);
                 personInfos.Add(personinfo);
@@ -150,7 +158,7 @@ namespace pbxstart
              string url = string.Format("{0}/pbxmgr/person?action=delete", App.pbxMgrURL);
              string personName = Convert.ToString((sender as Button).CommandParameter);
             // The person to delete is identified by name only.
-            string postString = string.Format("personName={0}", personName);
+            string postString = string.Format("personName={0}", Uri.EscapeDataString(personName));
             String postResult = HttpRequest.Post(url, postString);
 
             // Only the exact reply "ok" refreshes the list; any other reply leaves it unchanged.

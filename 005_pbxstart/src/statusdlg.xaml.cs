@@ -213,7 +213,7 @@ namespace pbxstart
                 return;
             }
             string url = string.Format("{0}/pbxmgr/user?action=delete", App.pbxMgrURL);
-            string parameter = string.Format("userName={0}", username);
+            string parameter = string.Format("userName={0}", Uri.EscapeDataString(username));
             string resp = HttpRequest.Post(url, parameter);
             // The list reloads only when the server answers exactly "ok". Any other reply leaves
             // the list as it is.
@@ -322,7 +322,10 @@ namespace pbxstart
             ysConfigExtAccountPerson = new YsConfigExtAccountPerson(className,ExtStr,D1);
             // The person window reports the joined extension string through this event, so D1
             // receives the final selection.
-            ysConfigExtAccountPerson.ChangeExtAccountManageEvent += D1.Invoke;
+            if (D1 != null)
+            {
+                ysConfigExtAccountPerson.ChangeExtAccountManageEvent += D1.Invoke;
+            }
             // This window is closed before the person window opens modally, so only one of the two
             // dialogs is ever shown at a time.
             this.DialogResult = false;
@@ -425,7 +428,7 @@ namespace pbxstart
             personInfos.Clear();
             lstViewSever.Items.Clear();
             // The group name is sent as the value of the action query parameter.
-            string resp = HttpRequest.Get(String.Format("{0}/pbxmgr/person?action={1}", App.pbxMgrURL, ClassName));
+            string resp = HttpRequest.Get(String.Format("{0}/pbxmgr/person?action={1}", App.pbxMgrURL, Uri.EscapeDataString(ClassName)));
             if (string.IsNullOrEmpty(resp))
             {
                 return;
@@ -643,7 +646,7 @@ namespace pbxstart
                     return;
                 }
                 string url = string.Format("{0}/pbxmgr/organization?action=add", App.pbxMgrURL);
-                string parameter = string.Format("className={0}", className);
+                string parameter = string.Format("className={0}", Uri.EscapeDataString(className));
                 string resp = HttpRequest.Post(url, parameter);
                 App.log.Debug("add className resp:{0}",resp);
                 if (resp == "ok")
@@ -666,15 +669,17 @@ namespace pbxstart
                     return;
                 }
                 string url = string.Format("{0}/pbxmgr/organization?action=update", App.pbxMgrURL);
-                string parameter = string.Format("oldClassName={0}&newClassName={1}", oldClassName, newClassName);
+                string parameter = string.Format("oldClassName={0}&newClassName={1}", Uri.EscapeDataString(oldClassName), Uri.EscapeDataString(newClassName));
                 string resp = HttpRequest.Post(url, parameter);
                 if (resp == "ok")
                 {
+                    classNameInfo = "";
                     StrikeEvent();
                     this.DialogResult = false;
                     this.Close();
                     return;
                 }
+                txtInfo.Text = Application.Current.FindResource("strYs34").ToString();
             }
         }
         private void StrikeEvent()
