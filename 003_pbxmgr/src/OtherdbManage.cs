@@ -73,11 +73,12 @@ namespace pbxmgr
         public static bool CheckUserInfo(string userAccount, string userPassword)
         {
             App.log.Debug("user:{0}", userAccount);
-            object obj = DbHelperSQLite.GetSingle("select UserName,UserPassword from userinfo where UserName=@user and UserPassword=@pass;", new SQLiteParameter("@user", userAccount), new SQLiteParameter("@pass", userPassword));
+            SQLiteParameter user = new SQLiteParameter("@user", userAccount), pass = new SQLiteParameter("@pass", userPassword);
+            object obj = DbHelperSQLite.GetSingle("select UserName,UserPassword from userinfo where UserName=@user and UserPassword=@pass;", user, pass);
             App.log.Debug("result:{0}", (string)obj);
             if ((string)obj == userAccount)
             {
-                object authorityobj = DbHelperSQLite.GetSingle("select ExtensionInfo from userinfo where UserName=@user and UserPassword=@pass;", new SQLiteParameter("@user", userAccount), new SQLiteParameter("@pass", userPassword));
+                object authorityobj = DbHelperSQLite.GetSingle("select ExtensionInfo from userinfo where UserName=@user and UserPassword=@pass;", user, pass);
                 App.log.Debug("authority_result:{0}", (string)authorityobj);
                 return true;
             }
@@ -85,8 +86,9 @@ namespace pbxmgr
         }
         public static bool CheckUserLogin(string userAccount, string nowTime)
         {
+            SQLiteParameter user = new SQLiteParameter("@user", userAccount);
             string sqls = "select Token from userinfo where UserName=@user;";
-            object resultExist = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount));
+            object resultExist = DbHelperSQLite.GetSingle(sqls, user);
             App.log.Debug("resultExist :{0}", !string.IsNullOrEmpty((string)resultExist));
             if (string.IsNullOrEmpty((string)resultExist))
             {
@@ -101,7 +103,7 @@ namespace pbxmgr
 
             sqls = "select Token from userinfo where UserName=@user and LoginTime > @time;";
             App.log.Debug("test CheckUserLogin sqls :{0}", sqls);
-            object result = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount), new SQLiteParameter("@time", endTime));
+            object result = DbHelperSQLite.GetSingle(sqls, user, new SQLiteParameter("@time", endTime));
             if (string.IsNullOrEmpty((string)result))
             {
                 //用户最近登录时间大于保存的时间
@@ -112,16 +114,17 @@ namespace pbxmgr
         }
         public static bool CheckUserLogOut(string userAccount,string token)
         {
+            SQLiteParameter user = new SQLiteParameter("@user", userAccount);
             string sqls = "select UserName from userinfo where UserName=@user and Token=@token;";
          
-            object obj = DbHelperSQLite.GetSingle(sqls, new SQLiteParameter("@user", userAccount), new SQLiteParameter("@token", token));
+            object obj = DbHelperSQLite.GetSingle(sqls, user, new SQLiteParameter("@token", token));
             App.log.Debug("result:{0}", (string)obj);
             if ((string)obj == userAccount)
             {
                 sqls = "update userinfo set Token='',LoginTime='' where UserName=@user;";
                 lock (App.dblock)
                 {
-                    MyDB.ExecuteSql(sqls, new SQLiteParameter("@user", userAccount));
+                    MyDB.ExecuteSql(sqls, user);
                 }
                 return true;
             }
@@ -480,14 +483,15 @@ namespace pbxmgr
         public static bool GetToken(string token,string nowTime)
         {
             
-            if (MyDB.Exist("select Token from userinfo where Token=@token;", new SQLiteParameter("@token", token)))
+            SQLiteParameter tokenParam = new SQLiteParameter("@token", token);
+            if (MyDB.Exist("select Token from userinfo where Token=@token;", tokenParam))
             {
                 DateTime dt = Convert.ToDateTime(nowTime);
                 Double addTime = -10;   //延时限制
 
                 DateTime beforeDT = dt.AddMinutes(addTime);
                 string endTime = beforeDT.ToString("yyyy-MM-dd HH:mm:ss");
-                object obj = DbHelperSQLite.GetSingle("select Token from userinfo where Token=@token and LoginTime > @time;", new SQLiteParameter("@token", token), new SQLiteParameter("@time", endTime));
+                object obj = DbHelperSQLite.GetSingle("select Token from userinfo where Token=@token and LoginTime > @time;", tokenParam, new SQLiteParameter("@time", endTime));
                 App.log.Debug("object result :{0}", !string.IsNullOrEmpty((string)obj));
 
                 if (string.IsNullOrEmpty((string)obj))

@@ -368,7 +368,7 @@ namespace pbxstart
                     if (rspNode.SelectSingleNode("config").ChildNodes.Count == 1 && first != null
                         && Array.IndexOf(singleIds, XmlExtend.GetAttribute(first, "id", "").Trim()) >= 0)
                     {//登录或获取电话和中继
-                        XmlNode node = rspNode.SelectSingleNode("config").SelectSingleNode("item");
+                        XmlNode node = first;
                         if (node != null)
                         {
                             string id = XmlExtend.GetAttribute(node, "id", "").Trim();
