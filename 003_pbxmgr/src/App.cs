@@ -154,7 +154,7 @@ namespace pbxmgr
 
             Thread t5 = new Thread(delegate ()
             {
-                Timing_CheckUploa_FunC();
+                Timing_CheckUpload_Func();
             });
             t5.IsBackground = true;
             t5.Start();
@@ -484,7 +484,7 @@ namespace pbxmgr
             }
         }
 
-        private void Timing_CheckUploa_FunC()
+        private void Timing_CheckUpload_Func()
         {
             int check_time = 0;
 
@@ -511,11 +511,9 @@ namespace pbxmgr
                 DateTime currentTime = System.DateTime.Now;
                 int timestamp = GetTimeStamp(currentTime);
                 string path = System.IO.Path.Combine(Config.CUSTOM_PATH, "fspd_dir");
-                string path2 = System.IO.Path.Combine(Config.CUSTOM_PATH, "pbxrecord");
+                string recordFolder = System.IO.Path.Combine(Config.CUSTOM_PATH, "pbxrecord");
 
                 {
-                    DirectoryInfo Folder = new DirectoryInfo(path);
-                    FileInfo[] fileInfo = Folder.GetFiles();
                     List<string> deviceName = new List<string>();
                     string[] list = System.IO.Directory.GetFiles(path, "*_Record_*.log");
 
@@ -558,25 +556,25 @@ namespace pbxmgr
                                     string recordImportPath = fileLinelist.Last();
                                     string newPath = Regex.Split(recordImportPath, @"\\pbxrecord\\", RegexOptions.RightToLeft).Last();
 
-                                    string list2 = String.Format(@"{0}\{1}", path, newPath.Substring(newPath.LastIndexOf('\\') + 1));
+                                    string fspdFile = String.Format(@"{0}\{1}", path, newPath.Substring(newPath.LastIndexOf('\\') + 1));
 
-                                    if (!IsUnderFolder(path, list2))
+                                    if (!IsUnderFolder(path, fspdFile))
                                     {
                                         log.Warn(string.Format("file path outside folder, skip:{0}", recordImportPath));
                                         continue;
                                     }
 
-                                    if (!System.IO.File.Exists(list2))
+                                    if (!System.IO.File.Exists(fspdFile))
                                     {
-                                        log.Info(string.Format("file not exit, skip:{0}", list2));
+                                        log.Info(string.Format("file not exit, skip:{0}", fspdFile));
                                         continue;
                                     }
 
                                     ArrayList tmp = new ArrayList(fileLinelist);
                                     tmp.Remove(recordImportPath);
-                                    string result = System.IO.Path.Combine(path2, newPath);
+                                    string result = System.IO.Path.Combine(recordFolder, newPath);
 
-                                    if (!IsUnderFolder(path2, result))
+                                    if (!IsUnderFolder(recordFolder, result))
                                     {
                                         log.Warn(string.Format("record path outside folder, skip:{0}", recordImportPath));
                                         continue;
@@ -586,7 +584,7 @@ namespace pbxmgr
 
                                     string wr = string.Join(",", tmp.ToArray());
                                     sw.WriteLine(wr);
-                                    string logpath = path2 + "\\" + newPath.Substring(0, newPath.LastIndexOf('\\'));
+                                    string logpath = recordFolder + "\\" + newPath.Substring(0, newPath.LastIndexOf('\\'));
 
                                     if (!Directory.Exists(logpath))
                                     {
@@ -594,9 +592,9 @@ namespace pbxmgr
                                         Directory.CreateDirectory(logpath);
                                     }
 
-                                    System.IO.File.Move(list2, result);
+                                    System.IO.File.Move(fspdFile, result);
 
-                                    log.Debug(string.Format("move :{0} to {1}", list2, result));
+                                    log.Debug(string.Format("move :{0} to {1}", fspdFile, result));
                                 }
 
                                 sr.Close();
@@ -636,12 +634,10 @@ namespace pbxmgr
 
         public void addDeviceNameShow(List<string> deviceNames)
         {
-            var uniques = deviceNames.Distinct();
-
             foreach (string one in deviceNames)
             {
                 log.Debug("add upload device name :{0}", one);
-                OtherdbManage.AddUploadDevicenfo(one);
+                OtherdbManage.AddUploadDeviceInfo(one);
             }
         }
 
@@ -667,8 +663,8 @@ namespace pbxmgr
                     
                     if (!System.IO.Directory.Exists(tmpNewFolder))
                     {
-                        DirectoryInfo folder1 = new DirectoryInfo(tmpNewFolder);
-                        folder1.Create();
+                        DirectoryInfo folder = new DirectoryInfo(tmpNewFolder);
+                        folder.Create();
                     }
                 }
 

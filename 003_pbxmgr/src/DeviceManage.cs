@@ -260,7 +260,7 @@ namespace pbxmgr
         {
             
             Device.IsConvertMP3 = App.Config.CONVERT2MP3.Equals("1");
-            List<Device> undefine = new List<Device>();
+            List<Device> removed = new List<Device>();
             int num = 0;
             App.Config.CleanSection("Devices");
             LoadDeviceTable("devices");
@@ -277,10 +277,10 @@ namespace pbxmgr
                     
                 }
                 else
-                    undefine.Add(dev);
+                    removed.Add(dev);
                 
             }
-            foreach (Device dev in undefine)
+            foreach (Device dev in removed)
             {
                 dev.StopDownRecorder();
                 allDevices.Remove(dev);
@@ -614,9 +614,9 @@ namespace pbxmgr
             
         }
         //修改设备的录音保存地址为新的IP和端口
-        private static void ResetDeviceRecord(object info1)
+        private static void ResetDeviceRecord(object state)
         {
-            IPChangeInfo info = (IPChangeInfo)info1;
+            IPChangeInfo info = (IPChangeInfo)state;
             string newIP = info.newIP;
             string oldIP = info.oldIP;
             if (string.IsNullOrEmpty(newIP))

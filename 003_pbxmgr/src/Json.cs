@@ -12,10 +12,10 @@ namespace pbxmgr
         // Plain text search with no JSON parsing. The value is the first quoted string after the
         // first ':' following the first occurrence of name. A non-string value or a missing quote
         // throws.
-        string tmpmsg = msg.Substring(msg.IndexOf(name));
-        string tmpmsg2 = tmpmsg.Substring(tmpmsg.IndexOf(":") + 1);
-        tmpmsg = tmpmsg2.Substring(tmpmsg2.IndexOf("\"") + 1);
-        retvalue = tmpmsg.Substring(0, tmpmsg.IndexOf("\""));
+        string fromName = msg.Substring(msg.IndexOf(name));
+        string afterColon = fromName.Substring(fromName.IndexOf(":") + 1);
+        string quoted = afterColon.Substring(afterColon.IndexOf("\"") + 1);
+        retvalue = quoted.Substring(0, quoted.IndexOf("\""));
       }
 
       return retvalue;

@@ -35,11 +35,11 @@ namespace pbxmgr
         /// </summary>
         public static int ScanRecordNow(string deviceName, string recordPath)
         {
-            var scaner    = new MiniScan(deviceName, recordPath);
-            scaner.ScanPath(recordPath);
-            scaner.WaitScanDone(5);
-            App.log.Debug("ScanRecordNow {0} in {1}, found {2} new records", deviceName, recordPath, scaner.RecordCount);
-            return scaner.RecordCount;
+            var scanner = new MiniScan(deviceName, recordPath);
+            scanner.ScanPath(recordPath);
+            scanner.WaitScanDone(5);
+            App.log.Debug("ScanRecordNow {0} in {1}, found {2} new records", deviceName, recordPath, scanner.RecordCount);
+            return scanner.RecordCount;
         }
 
         public MiniScan(string deviceName, string recordPath)
@@ -67,9 +67,9 @@ namespace pbxmgr
                     File.Delete(f);
                 }
             }
-            catch (Exception eor)
+            catch (Exception ex)
             {
-                Console.WriteLine(eor.Message);
+                Console.WriteLine(ex.Message);
             }
         }
 
@@ -196,7 +196,7 @@ namespace pbxmgr
 
             if (stopWatch)
             {
-                StopWatchReocrd();
+                StopWatchRecord();
 
                 if (handleThread != null)
                 {
@@ -241,7 +241,7 @@ namespace pbxmgr
 
          }
 
-        public void StopWatchReocrd()
+        public void StopWatchRecord()
         {
             if (watcher != null)
             {

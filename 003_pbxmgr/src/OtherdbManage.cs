@@ -55,7 +55,7 @@ namespace pbxmgr
             return value == null ? null : value.Replace("'", "''");
         }
 
-        public static bool AddUploadDevicenfo(string devicename)
+        public static bool AddUploadDeviceInfo(string devicename)
         {
             SQLiteParameter name = new SQLiteParameter("@name", devicename);
             String SQL = "select name from devices where name=@name;";

@@ -21,7 +21,6 @@ namespace pbxmgr
 
         public RecordInfo(string deviceName, string fullPath, bool isVoiceMail)
         {
-            TimeSpan dt1;
             long file_duration;
             FileInfo fino = new FileInfo(fullPath);
             if ( !fino.Exists )
@@ -30,33 +29,32 @@ namespace pbxmgr
             }
 
             file_duration = audioLen(fino);
-            dt1 = new TimeSpan(0, 0, (int)file_duration);
-            duration = dt1.ToString("hh':'mm':'ss");
+            duration = new TimeSpan(0, 0, (int)file_duration).ToString("hh':'mm':'ss");
 
-            string[] str3 = fino.Name.Split('_');
-            if (str3.Length < 4)
+            string[] nameParts = fino.Name.Split('_');
+            if (nameParts.Length < 4)
             {
                 return;
             }
-            cpn = str3[0];
-            cdpn = str3[1];
-            if (str3[2].Length > 14)
+            cpn = nameParts[0];
+            cdpn = nameParts[1];
+            if (nameParts[2].Length > 14)
             {
-                retime = string.Format("{0}/{1}/{2} {3}:{4}:{5}", str3[2].Substring(0, 4),
-                                                    str3[2].Substring(4, 2),
-                                                    str3[2].Substring(6, 2),
-                                                    str3[2].Substring(9, 2),
-                                                    str3[2].Substring(11, 2),
-                                                    str3[2].Substring(13, 2));
+                retime = string.Format("{0}/{1}/{2} {3}:{4}:{5}", nameParts[2].Substring(0, 4),
+                                                    nameParts[2].Substring(4, 2),
+                                                    nameParts[2].Substring(6, 2),
+                                                    nameParts[2].Substring(9, 2),
+                                                    nameParts[2].Substring(11, 2),
+                                                    nameParts[2].Substring(13, 2));
             }
             else
             {
-                retime = string.Format("{0}/{1}/{2} {3}:{4}:{5}", str3[2].Substring(0, 4),
-                                                    str3[2].Substring(4, 2),
-                                                    str3[2].Substring(6, 2),
-                                                    str3[3].Substring(0, 2),
-                                                    str3[3].Substring(2, 2),
-                                                    str3[3].Substring(4, 2));
+                retime = string.Format("{0}/{1}/{2} {3}:{4}:{5}", nameParts[2].Substring(0, 4),
+                                                    nameParts[2].Substring(4, 2),
+                                                    nameParts[2].Substring(6, 2),
+                                                    nameParts[3].Substring(0, 2),
+                                                    nameParts[3].Substring(2, 2),
+                                                    nameParts[3].Substring(4, 2));
             }
 
             filename = fino.Name;
@@ -146,14 +144,13 @@ namespace pbxmgr
                 {
                     FileStream ffs = info.OpenRead();
                     ffs.Seek(28, SeekOrigin.Begin);
-                    int i1 = ffs.ReadByte();
-                    int i2 = i1 + (ffs.ReadByte() << 8) + (ffs.ReadByte() << 16) + (ffs.ReadByte() << 24);
-                    if (i2 <= 0)
+                    int byteRate = ffs.ReadByte() + (ffs.ReadByte() << 8) + (ffs.ReadByte() << 16) + (ffs.ReadByte() << 24);
+                    if (byteRate <= 0)
                     {
                         App.log.Warn("audioLen file {0} header is invalid", info.FullName);
-                        i2 = 16000;
+                        byteRate = 16000;
                     }
-                    FileTime = (info.Length - 44) / i2;
+                    FileTime = (info.Length - 44) / byteRate;
                     ffs.Close();
                 }catch(Exception ex)
                 {

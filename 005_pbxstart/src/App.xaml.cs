@@ -277,7 +277,7 @@ namespace pbxstart
             if (!RMS)
             {
                 // The exception may come from any thread; the warning is shown on the UI thread.
-                Dispatcher.Invoke(new Action(() => ShowWarnning(Application.Current.FindResource("strErr5").ToString())));
+                Dispatcher.Invoke(new Action(() => ShowWarning(Application.Current.FindResource("strErr5").ToString())));
             }
 
             // Restart launches a new instance, and Kill then ends this one at once, with no
@@ -316,7 +316,7 @@ namespace pbxstart
         }
 
         #region Message & DIalogs
-        public static void ShowWarnning(string msg)
+        public static void ShowWarning(string msg)
         {
             MessageDlg dlg = new MessageDlg(MessageBoxImage.Warning, MessageBoxButton.OK);
             dlg.Message = msg;

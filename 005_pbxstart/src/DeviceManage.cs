@@ -217,7 +217,7 @@ namespace pbxstart
             HttpRequest.Post(string.Format("{0}/pbxmgr/device?action=modify", App.pbxMgrURL), deviceInfo.GetXMLString());
         }
 
-        public static string sendRequest1(string method, string query,Device device)
+        public static string SendRequest(string method, string query,Device device)
         {
             string str = "";
             // The query goes into the URL exactly as given.

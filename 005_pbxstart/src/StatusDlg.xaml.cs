@@ -255,13 +255,13 @@ namespace pbxstart
     public partial class YsConfigExtAccountClass : Window
     {
         YsConfigExtAccountPerson ysConfigExtAccountPerson = null;
-        MyDelegate D1;
+        MyDelegate extAccountCallback;
         string ExtStr;
-        public YsConfigExtAccountClass(string extstr, MyDelegate d1 = null)
+        public YsConfigExtAccountClass(string extstr, MyDelegate callback = null)
         {
-            if (d1 != null)
+            if (callback != null)
             {
-                D1 = d1;
+                extAccountCallback = callback;
             }
             // An empty extension string is kept as null, so later checks treat "none" and ""
             // alike.
@@ -319,12 +319,12 @@ namespace pbxstart
         private void btnEnter_Click(object sender, RoutedEventArgs e)
         {
             string className = Convert.ToString((sender as Button).CommandParameter);
-            ysConfigExtAccountPerson = new YsConfigExtAccountPerson(className,ExtStr,D1);
-            // The person window reports the joined extension string through this event, so D1
-            // receives the final selection.
-            if (D1 != null)
+            ysConfigExtAccountPerson = new YsConfigExtAccountPerson(className,ExtStr,extAccountCallback);
+            // The person window reports the joined extension string through this event, so
+            // extAccountCallback receives the final selection.
+            if (extAccountCallback != null)
             {
-                ysConfigExtAccountPerson.ChangeExtAccountManageEvent += D1.Invoke;
+                ysConfigExtAccountPerson.ChangeExtAccountManageEvent += extAccountCallback.Invoke;
             }
             // This window is closed before the person window opens modally, so only one of the two
             // dialogs is ever shown at a time.
@@ -394,7 +394,7 @@ namespace pbxstart
     {
         YsConfigExtAccountClass ysConfigExtAccountClass = null;
         public event ChangeExtAccountManageHandler ChangeExtAccountManageEvent;
-        MyDelegate D1;
+        MyDelegate extAccountCallback;
         string ExtStr;
         /// <summary>
         /// These lists are static, so every instance of this window shares them. extAccounts
@@ -402,11 +402,11 @@ namespace pbxstart
         /// </summary>
         public static List<PersonInfo> personInfos = new List<PersonInfo>();
         public static List<string> extAccounts = new List<string>();
-        public YsConfigExtAccountPerson(string className,string extstr,MyDelegate d1 = null)
+        public YsConfigExtAccountPerson(string className,string extstr,MyDelegate callback = null)
         {
-            if (d1 != null)
+            if (callback != null)
             {
-                D1 = d1;
+                extAccountCallback = callback;
             }
             if (!string.IsNullOrEmpty(extstr))
             {
@@ -464,9 +464,9 @@ namespace pbxstart
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
-            // Going back reopens the group window with the same ExtStr and D1, so the starting
-            // extensions and the callback survive the round trip.
-            ysConfigExtAccountClass = new YsConfigExtAccountClass(ExtStr,D1);
+            // Going back reopens the group window with the same ExtStr and extAccountCallback, so
+            // the starting extensions and the callback survive the round trip.
+            ysConfigExtAccountClass = new YsConfigExtAccountClass(ExtStr,extAccountCallback);
             this.DialogResult = false;
             this.Close();
             ysConfigExtAccountClass.ShowDialog();

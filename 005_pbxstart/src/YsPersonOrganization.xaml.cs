@@ -71,13 +71,13 @@ namespace pbxstart
                 var postResults = postResult.Split('=');
                 foreach (var result in postResults)
                 {
-                    var postResults2 = result.Split(',');
-                    if (postResults2.Length < 5)
+                    var fields = result.Split(',');
+                    if (fields.Length < 5)
                     {
                         continue;
                     }
-                    App.log.Debug("Remarkinfo:{0}", postResults2[4]);
-                    var personinfo = new PersonInfo(postResults2[0], postResults2[1], postResults2[2], postResults2[3], postResults2[4]);
+                    App.log.Debug("Remarkinfo:{0}", fields[4]);
+                    var personinfo = new PersonInfo(fields[0], fields[1], fields[2], fields[3], fields[4]);
                     personInfos.Add(personinfo);
                     lstViewSever.Items.Add(personinfo);
                 }

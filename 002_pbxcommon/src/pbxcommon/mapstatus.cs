@@ -100,9 +100,9 @@ namespace pbxcommon
                 byte[] bytes = new byte[size];
 
                 accessor.ReadArray((long)offset, bytes, 0, size);
-                string theColorString = System.Text.Encoding.UTF8.GetString(bytes);
+                string text = System.Text.Encoding.UTF8.GetString(bytes);
                 offset += size;
-                obj = theColorString;
+                obj = text;
             }
             return offset;
         }
