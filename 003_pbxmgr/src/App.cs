@@ -277,7 +277,7 @@ namespace pbxmgr
             List<string> pathlist = new List<string>();
             List<string> loglist = new List<string>();
 
-            String time = String.Format("{0}", System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+            String time = System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
             string recordid = Config.FSPUploadRecordID;
             string voicemailid = Config.FSPUploadVoicemailID;
@@ -409,7 +409,7 @@ namespace pbxmgr
             try
             {
                 
-                String filetime = String.Format("{0}", System.DateTime.Now.ToString("yyyyMMdd"));
+                String filetime = System.DateTime.Now.ToString("yyyyMMdd");
                 string upload_file = Path.Combine(Config.CUSTOM_PATH, "log");
 
                 String hostip = "";

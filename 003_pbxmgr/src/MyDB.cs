@@ -124,7 +124,7 @@ namespace pbxmgr
         sql = "CREATE INDEX[filename_index_1] ON[voicemail] ([filename]);";
         sqlList.Add(sql);
 
-        sql = string.Format("INSERT INTO version (Info,Time) VALUES('{0}','{1}');", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("INSERT INTO version (Info,Time) VALUES('{0}','{1}');", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
 
         sql = "CREATE TABLE userinfo(id INTEGER PRIMARY KEY   AUTOINCREMENT,UserName varchar(10),UserPassword varchar(20),ExtensionInfo varchar(100),Token varchar(50),LoginTime TEXT);";
@@ -195,7 +195,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("INSERT INTO version (Info,Time) VALUES('{0}','{1}');", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("INSERT INTO version (Info,Time) VALUES('{0}','{1}');", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       else if (String.Compare(version, "1.0.2") < 0)
@@ -234,7 +234,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
 
       }
@@ -269,7 +269,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       else if (String.Compare(version, "1.0.4") < 0)
@@ -294,7 +294,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       else if (String.Compare(version, "1.0.5") < 0)
@@ -317,7 +317,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       else if (String.Compare(version, "1.0.6") < 0)
@@ -336,7 +336,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       else if (String.Compare(version, "1.0.7") < 0)
@@ -348,7 +348,7 @@ namespace pbxmgr
         sql = "ALTER TABLE p2pdevices ADD COLUMN savepath TEXT;";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
       }
       if(String.Compare(version, "1.0.8") < 0 || String.Compare(version, "1.0.9") < 0)
@@ -363,7 +363,7 @@ namespace pbxmgr
         sql = "CREATE TABLE organizationinfo(id INTEGER PRIMARY KEY   AUTOINCREMENT,OrganizationName varchar(20),ClassName varchar(20));";
         sqlList.Add(sql);
 
-        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.AddDays(0).ToString("yyyy-MM-dd HH:mm:ss"));
+        sql = string.Format("update version set Info='{0}',Time='{1}';", MyDB.DBVER, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         sqlList.Add(sql);
 
         // The default admin row is inserted after userinfo is created, which happens earlier in

@@ -391,7 +391,7 @@ namespace pbxmgr
         }
         public static string GetRecordInfo()
         {
-            string sqls = String.Format("select device,cpn,cdpn,retime,duration,filename,fullpath from records;");
+            string sqls = "select device,cpn,cdpn,retime,duration,filename,fullpath from records;";
             
             App.log.Debug("GetRecordInfo()sqls:{0}", sqls);
             SQLiteDataReader reader = DbHelperSQLite.ExecuteReader(sqls);
@@ -456,7 +456,7 @@ namespace pbxmgr
         }
         public static string GetVoicemailInfo()
         {
-            string sqls = String.Format("select device,cpn,cdpn,retime,duration,filename,fullpath from voicemail;");
+            string sqls = "select device,cpn,cdpn,retime,duration,filename,fullpath from voicemail;";
 
             App.log.Debug("GetRecordInfo()sqls:{0}", sqls);
             SQLiteDataReader reader = DbHelperSQLite.ExecuteReader(sqls);

@@ -170,7 +170,7 @@ namespace PbxService
             {
                 if (recvmsg.Contains("test"))
                 {
-                    resp = String.Format("pbxService test response");
+                    resp = "pbxService test response";
                 }
                 else if (recvmsg.Contains("check"))
                 {

@@ -72,7 +72,7 @@ namespace pbxstart
             Thread.CurrentThread.CurrentCulture = (CultureInfo) Thread.CurrentThread.CurrentCulture.Clone();
             Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern = "yyyy/MM/dd";
 
-            string cur_lang = CultureInfo.CurrentUICulture.Name.ToString();
+            string cur_lang = CultureInfo.CurrentUICulture.Name;
             log.Debug(cur_lang);
             List<ResourceDictionary> dictList = new List<ResourceDictionary>();
 
@@ -89,13 +89,13 @@ namespace pbxstart
                 case "zh-CN":
                     // This compares the Source text exactly as written in App.xaml. If it does not
                     // match, the result is null and the merge order stays as declared.
-                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals(string.Format("StringResource_ZH.xaml")));
+                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals("StringResource_ZH.xaml"));
                     break;
                 case "en-US":
-                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals(string.Format("StringResource_EN.xaml")));
+                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals("StringResource_EN.xaml"));
                     break;
                 default:
-                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals(string.Format("StringResource_EN.xaml")));
+                    resourceDict = dictList.FirstOrDefault(d => d.Source.OriginalString.Equals("StringResource_EN.xaml"));
                     break;
             }
             if (resourceDict != null)
@@ -369,7 +369,7 @@ namespace pbxstart
         private void btnMinDlg_Click(object sender, RoutedEventArgs e)
         {
             Button btn = (Button)sender;
-            Window wind = FindWindow(btn) as Window;
+            Window wind = FindWindow(btn);
             wind.WindowState = WindowState.Minimized;
 
 
@@ -378,7 +378,7 @@ namespace pbxstart
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             Button btn = (Button)sender;
-            Window wind = FindWindow(btn) as Window;
+            Window wind = FindWindow(btn);
             wind.Close();
         }
 

@@ -457,7 +457,7 @@ namespace pbxstart
         private void configOMRecord()
         {
             string fromUrl = string.Format("{0}/xml?", server.ServerAddress);
-            StringBuilder stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
+            StringBuilder stringBuilder = new StringBuilder("xml?method=gw.config.set");
             stringBuilder.AppendFormat("&id1168=1&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
 
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
@@ -469,7 +469,7 @@ namespace pbxstart
         {
             string strheart = "";
             string fromUrl = string.Format("{0}/xml?", server.ServerAddress);
-            StringBuilder stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
+            StringBuilder stringBuilder = new StringBuilder("xml?method=gw.config.set");
             if (this.recFlag > 0)
             {
                 strheart = string.Format("&id698={0}", recFlag);
@@ -480,7 +480,7 @@ namespace pbxstart
             System.Threading.Thread.Sleep(40);
             
             fromUrl = string.Format("{0}/xml?", server.ServerAddress);
-            stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
+            stringBuilder = new StringBuilder("xml?method=gw.config.set");
             stringBuilder.AppendFormat("&id1257=30&id2703=1,/tmp/Recorder/&pass={0}", Uri.EscapeDataString(server.ServerPassword ?? ""));
             
             httpWebSocket.GetHtmlUseSocket(fromUrl, stringBuilder.ToString());
@@ -492,7 +492,7 @@ namespace pbxstart
         {
             string strheart = "";
             string fromUrl = string.Format("{0}/xml?", server.ServerAddress);
-            StringBuilder stringBuilder = new StringBuilder(string.Format("xml?method=gw.config.set"));
+            StringBuilder stringBuilder = new StringBuilder("xml?method=gw.config.set");
             if (this.recFlag > 0)
             {
                 strheart = string.Format("&id861={0}", recFlag);

@@ -35,7 +35,7 @@ namespace pbxstart
             // The default range runs from three days ago to today. Setting these fires
             // SelectedDateChanged, which refreshes the list.
             DateSelStart.SelectedDate = DateTime.Now.AddDays(-3);
-            DateSelEnd.SelectedDate = DateTime.Now.AddDays(0);
+            DateSelEnd.SelectedDate = DateTime.Now;
             
             // The progress bar is bound to the record passed in, so its maximum and value come
             // from max_conn and avg_conn.

@@ -55,13 +55,13 @@ namespace pbxcommon
             if (type == MapBuffType.String || type == MapBuffType.XMLString)
             {
                 string buffer =(string) obj;
-                accessor.Write((long)offset, (byte)(type));
+                accessor.Write(offset, (byte)(type));
                 offset++;
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(buffer);
 
-                accessor.Write((long)offset, (uint)(bytes.Length));
+                accessor.Write(offset, (uint)(bytes.Length));
                 offset += 4;
-                accessor.WriteArray((long)offset, bytes, 0, bytes.Length);
+                accessor.WriteArray(offset, bytes, 0, bytes.Length);
                 offset += bytes.Length;
 
             }
@@ -69,9 +69,9 @@ namespace pbxcommon
             if (type == MapBuffType.Int32)
             {
                 int buffer = (int) obj;
-                accessor.Write((long)offset, (byte)(type));
+                accessor.Write(offset, (byte)(type));
                 offset++;
-                accessor.Write((long)offset, buffer);
+                accessor.Write(offset, buffer);
                 offset += 4;
             }
             return offset;
@@ -84,22 +84,22 @@ namespace pbxcommon
         private int ReadItem(MemoryMappedViewAccessor accessor, int offset, out Object obj, ref MapBuffType type)
         {
             obj = null;
-            type = (MapBuffType)accessor.ReadByte((long)offset);
+            type = (MapBuffType)accessor.ReadByte(offset);
             offset++;
             if (type == MapBuffType.Int32)
             {
-                obj = accessor.ReadInt32((long)offset); ;
+                obj = accessor.ReadInt32(offset);
                 offset += 4;
             }
             if (type == MapBuffType.String || type == MapBuffType.XMLString)
             {
                 // Length is read as signed although written as uint; a corrupt or negative size
                 // makes the array allocation throw.
-                int size = accessor.ReadInt32((long)offset);
+                int size = accessor.ReadInt32(offset);
                 offset += 4;
                 byte[] bytes = new byte[size];
 
-                accessor.ReadArray((long)offset, bytes, 0, size);
+                accessor.ReadArray(offset, bytes, 0, size);
                 string text = System.Text.Encoding.UTF8.GetString(bytes);
                 offset += size;
                 obj = text;

@@ -101,7 +101,7 @@ namespace pbxcommon
         public void StartService()
         {
             IPEndPoint servAddPoint = new IPEndPoint(IPAddress.Any, servicePort);
-            EndPoint connAddPoint = (EndPoint)servAddPoint;
+            EndPoint connAddPoint = servAddPoint;
             
             byte[] recvData = new byte[recvBuffSize];
             int recvSize;
