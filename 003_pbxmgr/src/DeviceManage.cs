@@ -197,7 +197,7 @@ namespace pbxmgr
                 {
                     device.dectype = 1;
                 }else
-                    device.dectype = string.IsNullOrEmpty(device.Namepwd) ? 2 : 3;
+                    device.dectype = string.IsNullOrEmpty(device.Namepwd) ? (int)DeviceType.DLINK_DWS1008 : (int)DeviceType.FINGER;
                 if (string.IsNullOrEmpty(device.SavePath))
                     device.SavePath = device.ServerName;
             }
@@ -399,7 +399,7 @@ namespace pbxmgr
 
             if (device != null)
             {
-                if (device.dectype == 1 || device.dectype == 3)
+                if (device.dectype == 1 || device.dectype == (int)DeviceType.FINGER)
                     sql = string.Format("DELETE FROM {0} WHERE id={1};", device.TableName, device.ServerID);
                 else
                     sql = string.Format("DELETE FROM p2pdevices WHERE id={0};", device.ServerID);
@@ -419,7 +419,7 @@ namespace pbxmgr
         public static void ModifyDevice(Device device)
         {
             string sql = "";
-            if(device.dectype == 2)
+            if(device.dectype == (int)DeviceType.DLINK_DWS1008)
             sql = string.Format("UPDATE p2pdevices SET ip='{0}',deviceid='{1}',invitecode='{2}',fsppassword='{3}',name='{4}',timespan={5},dectype=2,savepath='{6}',mac='{7}' WHERE id ='{8}';",
                     SqlText(device.IP), SqlText(device.Deviceid), SqlText(device.Invitecode), SqlText(device.Fsppassword), SqlText(device.ServerName), device.Timespan, SqlText(device.SavePath), SqlText(device.ServerMAC),device.ServerID);
             
@@ -438,7 +438,7 @@ namespace pbxmgr
         public static void ModifyDevice(DeviceInfo info)
         {
             string sql = "";
-            if (info.DeviceType == 2)
+            if (info.DeviceType == (int)DeviceType.DLINK_DWS1008)
                 sql = string.Format("UPDATE p2pdevices SET ip='{0}',deviceid='{1}',invitecode='{2}',fsppassword='{3}',name='{4}',timespan={5},dectype=2,savepath='{6}',mac='{7}' WHERE id ='{8}';",
                     SqlText(info.DeviceIP), SqlText(info.DeviceID), SqlText(info.InviteCode), SqlText(info.FSPPassword), SqlText(info.DeviceName), info.TimeSpan, SqlText(info.SavePath), SqlText(info.DeviceMAC), info.ID);
 
@@ -455,9 +455,9 @@ namespace pbxmgr
         {
             string sql = "";
             Device dev = null;
-            if (device.DeviceType == 1 || device.DeviceType == 3)
+            if (device.DeviceType == 1 || device.DeviceType == (int)DeviceType.FINGER)
             {
-                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.DeviceMAC) && ((d.dectype == 1) || (d.dectype == 3))));
+                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.DeviceMAC) && ((d.dectype == 1) || (d.dectype == (int)DeviceType.FINGER))));
                 
                 if (dev != null)
                 {
@@ -468,7 +468,7 @@ namespace pbxmgr
                 else
                 {
                     if (!string.IsNullOrEmpty(device.DeviceIP)) {
-                        dev = allDevices.FirstOrDefault(d => ((d.IP == device.DeviceIP) && ((d.dectype == 1) || (d.dectype == 3))));
+                        dev = allDevices.FirstOrDefault(d => ((d.IP == device.DeviceIP) && ((d.dectype == 1) || (d.dectype == (int)DeviceType.FINGER))));
                     }
                     if (dev != null)
                     {
@@ -485,7 +485,7 @@ namespace pbxmgr
             }
             else
             {
-                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.DeviceMAC) && (d.dectype == 2)));
+                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.DeviceMAC) && (d.dectype == (int)DeviceType.DLINK_DWS1008)));
                 if (dev != null)
                 {
                     sql = string.Format("UPDATE p2pdevices SET ip='{0}',deviceid='{1}',invitecode='{2}',fsppassword='{3}',name='{4}',timespan={5},dectype=2,savepath='{6}' WHERE mac ='{7}';",
@@ -510,9 +510,9 @@ namespace pbxmgr
         {
             string sql = "";
             Device dev = null;
-            if (device.dectype == 1 || device.dectype == 3)
+            if (device.dectype == 1 || device.dectype == (int)DeviceType.FINGER)
             {
-                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.ServerMAC)&& ((d.dectype == 1) || (d.dectype == 3))));
+                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.ServerMAC)&& ((d.dectype == 1) || (d.dectype == (int)DeviceType.FINGER))));
                 if (dev != null)
                 {
                     sql = string.Format("UPDATE devices SET name='{0}',address='{1}',password='{2}',dectype={3},savepath='{4}' WHERE mac ='{5}';",
@@ -522,7 +522,7 @@ namespace pbxmgr
                 else
                 {
                     if (!string.IsNullOrEmpty(device.IP)) {
-                        dev = allDevices.FirstOrDefault(d => ((d.IP == device.IP) && ((d.dectype == 1) || (d.dectype == 3))));
+                        dev = allDevices.FirstOrDefault(d => ((d.IP == device.IP) && ((d.dectype == 1) || (d.dectype == (int)DeviceType.FINGER))));
                     }
                     if (dev != null)
                     {
@@ -539,7 +539,7 @@ namespace pbxmgr
             }
             else
             {
-                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.ServerMAC) && (d.dectype == 2)));
+                dev = allDevices.FirstOrDefault(d => ((d.ServerMAC == device.ServerMAC) && (d.dectype == (int)DeviceType.DLINK_DWS1008)));
                 if (dev != null)
                 {
                     sql = string.Format("UPDATE p2pdevices SET ip='{0}',deviceid='{1}',invitecode='{2}',fsppassword='{3}',name='{4}',timespan={5},dectype=2,savepath='{6}' WHERE mac ='{7}';",
@@ -630,7 +630,7 @@ namespace pbxmgr
             {
                 foreach(Device dev in allDevices.ToList())
                 {
-                    if (dev.dectype == 1 || dev.dectype == 3)
+                    if (dev.dectype == 1 || dev.dectype == (int)DeviceType.FINGER)
                     {
                         if (!String.IsNullOrEmpty(dev.ServerAddress) && !String.IsNullOrEmpty(dev.ServerPassword))
                         {

@@ -214,7 +214,7 @@ namespace pbxmgr
     void UpdateDevice()
     {
       // Only devices with dectype 2 receive progress updates.
-      if (device == null || device.dectype != 2)
+      if (device == null || device.dectype != (int)DeviceType.DLINK_DWS1008)
       {
         return;
       }
