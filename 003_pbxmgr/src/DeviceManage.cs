@@ -58,19 +58,19 @@ namespace pbxmgr
         /// <returns>1:地址 2:描述类型 3:带http或https</returns>
         public static int GetHostAddr(string endpoint,out string addr, ref int port)
         {
-            int isModetype = 1;
+            int addrType = 1;
             addr = "";
             if (endpoint.StartsWith("http://"))
             {
                 port = 80;
                 endpoint = endpoint.Replace("http://", "");
-                isModetype = 2;
+                addrType = 2;
             }
             else if (endpoint.StartsWith("https://"))
             {
                 port = 443;
                 endpoint = endpoint.Replace("https://", "");
-                isModetype = 3;
+                addrType = 3;
             }
             if (endpoint.Contains(":"))
             {
@@ -87,9 +87,9 @@ namespace pbxmgr
                 addr = ip.ToString();
             }else
             {
-                isModetype = 0;
+                addrType = 0;
             }
-            return isModetype;
+            return addrType;
             
         }
         /// <summary>

@@ -75,8 +75,8 @@ namespace pbxstart
         /// </summary>
         public static void LoadDevices()
         {
-            List<Device> allT;
-            List<Device> converteIns;
+            List<Device> removed;
+            List<Device> received;
             int num = 0;
             Device exist;
    
@@ -91,16 +91,15 @@ namespace pbxstart
                 //Deserialize 设备
                 XmlSerializer serializer = new XmlSerializer(typeof(List<Device>));
                 TextReader textReader = new StringReader(ret);
-                converteIns = (List<Device>)serializer.Deserialize(textReader);
+                received = (List<Device>)serializer.Deserialize(textReader);
             }
             catch (Exception ee)
             {
                 App.log.DebugFormat("LoadDevices fail {0} {1}", ret, ee.Message);
-                converteIns = new List<Device>();
                 App.loadDeviceSuccess = false;
                 return;
             }
-            foreach (var item in converteIns)
+            foreach (var item in received)
             {
                 
                 // An existing object is updated rather than replaced, so bindings to it stay live.
@@ -119,14 +118,14 @@ namespace pbxstart
                 }
             }
 
-            allT = new List<Device>();
+            removed = new List<Device>();
             // Removing while enumerating allDevices would throw, so stale devices are collected
             // here and removed in the next loop.
             foreach (var item in allDevices)
             {
                 if (item.RefreshLoad == false)
                 {
-                    allT.Add(item);
+                    removed.Add(item);
                     continue;
                 }
                 // Only flagged devices are counted. After the sweep, each Num therefore equals its
@@ -143,7 +142,7 @@ namespace pbxstart
                 else item.Status = item.Status;
             }
 
-            foreach (var item in allT)
+            foreach (var item in removed)
             {
                 allDevices.Remove(item);
             }
